@@ -1,0 +1,11 @@
+using System.Web;
+
+namespace velvoVel.Models
+{
+    public class UpdatePinResponse
+    {
+        public string retrievalReference { get; set; }
+        public string responseCode { get; set; }
+        public string authCode { get; set; }
+    }
+}

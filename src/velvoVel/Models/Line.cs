@@ -1,0 +1,14 @@
+using System.Web;
+
+namespace velvoVel.Models
+{
+    public class Line
+    {
+        public string Item { get; set; }
+        public override string ToString()
+        {
+            string str = Item;
+            return str;
+        }
+    }
+}
