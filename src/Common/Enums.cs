@@ -1,0 +1,62 @@
+namespace velvoVel.Common
+{
+    public enum GlobalResponseCodes
+    {
+        OK = 0,
+        ERROR = 1
+    }
+
+    public enum CardStatus
+    {
+        PENDING = 0,
+        BLOCK = 1,
+        BLOCKING = 2
+    }
+
+    /// <summary>
+    /// FlagCodes of CardController, numbered from 240 so that none equals a literal FlagCode of the same endpoints.
+    /// </summary>
+    public enum ErrorCodes
+    {
+        ERROR_DB = 240,
+        ERROR_GETTING_USER_CARDS,
+        INVALID_USER_ID,
+        INVALID_CARD_STATUS,
+        REQ_NULL,
+        SESSION_NULL,
+        EXCEPTION,
+        INVALID_CARD_ELIGIBILITY_PARAM,
+        CARD_ELIGIBILITY_REQ_NULL,
+        CHECK_CARD_ELIGIBILITY_EXCEPTION,
+        ERROR_UPDATE_PIN,
+        CARD_NUMBER_NOT_FOUND,
+        TQ_DATA_FAILURE,
+        RESET_PIN_WAITED_LESS_THAN_WAITING_TIME,
+        CHANGE_PIN_SCHEDULE_ENDED,
+        NO_CARD_EVENT_SCHEDULE_FOUND_FOR_TODAY,
+        TQ_DATA_FAILURE_HOLIDAY,
+        ERROR_DB_HOLIDAYS,
+        ERROR_OBDX_PUSH_CHANGE_PIN,
+        CHANGE_PIN_OBDX_LISTENER_OFF,
+        ERROR_OBDX_BLOCK_PUSH_IN_QUEUE,
+        ERROR_OBDX_LISTENER,
+        REQUEST_VALUE_TRUE_ALREADY,
+        ERROR_WHILE_CHECKING_IF_REQUEST_ALREADY_TRUE,
+        MISSING_REQ_FIELD,
+        UPDATE_PIN_REQ_NULL,
+        UPDATE_CARD_PIN_EXCEPTION,
+        MERCHANT_BLACKLIST_SUCCESS,
+        BLACKLIST_MERCHANT_FAILURE,
+        MERCHANT_BLACKLIST_DUPLICATE_ENTRY,
+        ERROR_GETTING_MERCHANT_FROM_SHADOW,
+        BLACKLIST_NEW_FROM_TRAN_FAILURE,
+        MERCHANT_BLACKLIST_DELETED,
+        MERCHANT_BLACKLIST_DELETION_FAILURE,
+        MERCHANT_BLACKLIST_ENTRY_NOT_FOUND,
+        ERROR_GETTING_CARD_ID,
+        BLACKLIST_MERCHANT_MISSING_PARAMETERS,
+        INVALID_ISBLACKLIST_PARAM,
+        BLACKLIST_NULL,
+        BLACKLIST_MERCHANT_EXCEPTION
+    }
+}
