@@ -22,6 +22,8 @@ namespace velvoVel.Common
 
         public string AesDecryptString(string cipherText, string key)
         {
+            if (cipherText.Length == 0)
+                return "";
             using (Aes aes = CreateAes(key))
             using (ICryptoTransform decryptor = aes.CreateDecryptor())
             {

@@ -218,7 +218,7 @@ namespace velvoVel.Common
                 switch (key)
                 {
                     case "ISOCurrencies":
-                        cmd.CommandText = "select id, ISOCode, Description, Precision, AlphaCode from ISOCurrency";
+                        cmd.CommandText = "select id, ISOCode, Description, [Precision], AlphaCode from ISOCurrency";
                         List<ISOCurrency> currencies = new List<ISOCurrency>();
                         using (SqlDataReader rdr = cmd.ExecuteReader())
                             while (rdr.Read())
