@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Data.SqlClient;
+using System.Web.Http;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using velvoVel;
+using velvoVel.Common;
+using Xunit;
+
+namespace velvoVel.Tests
+{
+    /// <summary>Starts the stand-ins of stubs/ on a fresh database (schema, reference data, the tests' rows) for the whole run.</summary>
+    public class StandIns : IDisposable
+    {
+        public const string Folder = "/tmp/velvoVel-tests";
+        public static readonly string Root = FindRoot();
+        readonly List<Process> processes = new List<Process>();
+
+        public StandIns()
+        {
+            if (Directory.Exists(Folder))
+                Directory.Delete(Folder, true);
+            Directory.CreateDirectory(Folder);
+            string tests = Path.Combine(Root, "tests", "velvoVel.Tests");
+            Start("SqlServer", 14331, Folder + "/velvoVel.db " + Path.Combine(Root, "db", "schema.sql") + " " + Path.Combine(Root, "db", "data.sql") + " " + Path.Combine(tests, "testdata.sql"));
+            Start("PushService", 18091, ConfigurationManager.AppSettings["PushRecordFile"]);
+            Start("CardProcessor", 18092, "\"" + ConfigurationManager.ConnectionStrings["velvoVel"].ConnectionString + "\" " + ConfigurationManager.AppSettings["ZPK"] + " \"<CVC_ENCRYPTION_KEY>\" " + Path.Combine(tests, "cards.txt"));
+        }
+
+        void Start(string stub, int port, string arguments)
+        {
+            string dll = Directory.GetFiles(Path.Combine(Root, "stubs", stub, "bin"), stub + ".dll", SearchOption.AllDirectories)
+                .OrderByDescending(File.GetLastWriteTimeUtc).First();
+            processes.Add(Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " " + arguments) { UseShellExecute = false }));
+            for (int i = 0; i < 200; i++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                        return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new Exception(stub + " did not start");
+        }
+
+        static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "velvoVel.sln")))
+                dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        public void Dispose()
+        {
+            foreach (Process p in processes)
+            {
+                try { p.Kill(); } catch (InvalidOperationException) { }
+            }
+        }
+    }
+
+    [CollectionDefinition("StandIns")]
+    public class StandInsCollection : ICollectionFixture<StandIns>
+    {
+    }
+
+    /// <summary>Requests as the callers send them, through the Web API pipeline that WebApiConfig.Register sets up.</summary>
+    public static class Api
+    {
+        static readonly HttpClient client = CreateClient();
+
+        static HttpClient CreateClient()
+        {
+            HttpConfiguration config = new HttpConfiguration();
+            WebApiConfig.Register(config);
+            return new HttpClient(new HttpServer(config)) { BaseAddress = new Uri("http://localhost/") };
+        }
+
+        public static HttpResponseMessage Send(HttpMethod method, string url, object body = null, string session = "test-session")
+        {
+            HttpRequestMessage request = new HttpRequestMessage(method, url);
+            if (session != null)
+                request.Headers.Add("Session", session);
+            if (body != null)
+                request.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            return client.SendAsync(request).Result;
+        }
+
+        public static JObject Get(string url, string session = "test-session")
+        {
+            return JObject.Parse(Send(HttpMethod.Get, url, null, session).Content.ReadAsStringAsync().Result);
+        }
+
+        public static JObject Post(string url, object body, string session = "test-session")
+        {
+            return JObject.Parse(Send(HttpMethod.Post, url, body, session).Content.ReadAsStringAsync().Result);
+        }
+    }
+
+    /// <summary>Reads what the jobs left in the database.</summary>
+    public static class Db
+    {
+        public static object Scalar(string sql, params object[] parameters)
+        {
+            using (SqlConnection con = new SqlConnection(Global.getInstance().conString))
+            {
+                con.Open();
+                SqlCommand cmd = new SqlCommand(sql, con);
+                for (int i = 0; i < parameters.Length; i++)
+                    cmd.Parameters.AddWithValue("@p" + i, parameters[i]);
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        public static decimal Decimal(string sql, params object[] parameters)
+        {
+            return Convert.ToDecimal(Scalar(sql, parameters));
+        }
+    }
+}

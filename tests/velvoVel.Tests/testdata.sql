@@ -1,0 +1,33 @@
+-- The tests' own rows (also loaded by ./start.sh so that the README's examples have card holders to work on).
+-- Card numbers are stored as AESEncDecryption encrypts them with the key "CARD_AES_KEY_PLACEHOLDER".
+
+-- 1 Alice: virtual card 4111110000000011 active, 1000.00 EUR.
+-- 2 Bob: virtual card 4111110000000029 active, physical card 4111110000000037 pending (shipped).
+-- 3 Carol: virtual card 4111110000000045 blocked, physical card 4111110000000052 active.
+-- 4 Dan: virtual card 4111110000000060 active, an even number of blocked cards.
+-- 5 Eve: virtual card 4111110000000078 active, no money.
+-- 6 Frank: virtual card 4111110000000086 blocked, physical card 4111110000000094 pending (shipped).
+INSERT INTO user_master (UserID, MobileNo, fname, lname, isLatinText, Token, Model, isMBUser, AppVersion, email, isEmailValid, status) VALUES
+  (1, '33600000001', 'Alice', 'Martin', 1, 'token-alice', 'iPhone', 1, '4.30.30', 'alice@example.com', 1, 'Active'),
+  (2, '33600000002', 'Bob', 'Durand', 1, 'token-bob', 'Pixel', 1, '4.30.30', 'bob@example.com', 1, 'Active'),
+  (3, '33600000003', 'Carol', 'Petit', 1, 'token-carol', 'iPhone', 1, '4.30.30', 'carol@example.com', 1, 'Active'),
+  (4, '33600000004', 'Dan', 'Moreau', 1, 'token-dan', 'Pixel', 1, '4.30.30', 'dan@example.com', 1, 'Active'),
+  (5, '33600000005', 'Eve', 'Simon', 1, 'token-eve', 'iPhone', 1, '4.30.30', 'eve@example.com', 1, 'Active'),
+  (6, '33600000006', 'Frank', 'Laurent', 1, 'token-frank', 'Pixel', 1, '4.30.30', 'frank@example.com', 1, 'Active');
+INSERT INTO wallets (UserID, AcctNo, Number, MaxBalanceAmount, AllowSuppCashWithdrawal) VALUES
+  (1, 10001, 'W10001', 5000, 1), (2, 10002, 'W10002', 5000, 1), (3, 10003, 'W10003', 5000, 1),
+  (4, 10004, 'W10004', 5000, 1), (5, 10005, 'W10005', 5000, 1), (6, 10006, 'W10006', 5000, 1);
+INSERT INTO User_Balance (UserID, WS_DrBalance, WS_CrBalance, HeldBalance, CreditLimit, DateChanged) VALUES
+  (1, 0, 1000, 0, 0, ''), (2, 0, 200, 0, 0, ''), (3, 0, 200, 0, 0, ''), (4, 0, 200, 0, 0, ''), (5, 0, 0, 0, 0, ''), (6, 0, 200, 0, 0, '');
+INSERT INTO User_Cards (CardID, AcctNo, CardNumber, Status, ProductReference, CSC_AcctNumber, PassCode, ExpiryDate, shipmentStatus,
+  AllowATM, AllowPOS, AllowOnline, AllowInternational, AllowLocal, AllowLimit, Stopped, LimitAmount,
+  ECommFrequency_Occurences, ECommFNSFrequency_Occurences, ECommFrequency_Hours, ECommFNSFrequency_Hours) VALUES
+  (101, 10001, '+7g2zqDIvQaUXL757vpfW43Cbi3AkIdhxXsKpr1E6YU=', 'Active', 'SKVICRD1', 'CSC10001', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
+  (201, 10002, 'XHhSdF2ZC8hCYk6qtwxDitky6NiDqIlMme7yM5mGWgg=', 'Active', 'SKVICRD1', 'CSC10002', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
+  (202, 10002, 'gb2WVSeTO07PIke/AWG3/T2R26Sy4FbGjpOf+X3g5O8=', 'Pending', 'SKPHCRD1', 'CSC10002', '8472', '2912', '5', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
+  (301, 10003, 'swho3mjD1NSdSYIDblNfN6GTmV/FGiHhIUR+Fr2MkKc=', 'Blocked', 'SKVICRD1', 'CSC10003', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
+  (302, 10003, '3OT4kLN1MZYvJouYQLdST73QO9KHsZuIJ0vhu72PrCo=', 'Active', 'SKPHCRD1', 'CSC10003', '5521', '2912', '6', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
+  (401, 10004, 'fSSbfSvF/X8wT16//WZPwuQMnWPrYekV5P6OlAvCdeY=', 'Active', 'SKVICRD1', 'CSC10004', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
+  (501, 10005, 'zQX5w2bAtEO/lPyWmgNIdlcW4qsl6teKzugLc4tueNE=', 'Active', 'SKVICRD1', 'CSC10005', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
+  (601, 10006, 'LODPNLtMnAW5AgaZHjtZGlLHHqgEdNXrHT7C00soGzM=', 'Blocked', 'SKVICRD1', 'CSC10006', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
+  (602, 10006, '9ZNmjnIFTHbSOdXqIhHMkpZuIJim6LxkutrxSnDJLho=', 'Pending', 'SKPHCRD1', 'CSC10006', '', '2912', '5', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0);
