@@ -31,3 +31,20 @@ INSERT INTO User_Cards (CardID, AcctNo, CardNumber, Status, ProductReference, CS
   (501, 10005, 'zQX5w2bAtEO/lPyWmgNIdlcW4qsl6teKzugLc4tueNE=', 'Active', 'SKVICRD1', 'CSC10005', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
   (601, 10006, 'LODPNLtMnAW5AgaZHjtZGlLHHqgEdNXrHT7C00soGzM=', 'Blocked', 'SKVICRD1', 'CSC10006', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
   (602, 10006, '9ZNmjnIFTHbSOdXqIhHMkpZuIJim6LxkutrxSnDJLho=', 'Pending', 'SKPHCRD1', 'CSC10006', '', '2912', '5', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0);
+
+-- Fees: an online shop with a static commission and a MERCHANT fee on online payments it receives.
+INSERT INTO Merchant_Master (MerchantID, MerchantName, Description, WalletNumber) VALUES (950, 'ShopOnline', 'Online shop', 'M950');
+INSERT INTO Merchant_Balance (MerchantID, WS_DrBalance, WS_CrBalance, DateChanged) VALUES (950, 0, 500, '');
+INSERT INTO MerchantSO (MerchantID, Commission, CommissionLimit, isStaticCommission, CommissionAgreementEffectDate, CommissionExpiryDate) VALUES (950, 1.00, 0, 1, '20260101', '20991231');
+INSERT INTO Merchant_TransactionFee (TranType_id, MerchantID, PercentageFee, FlatFee, Status, DateCreated, OperationId) VALUES (2, 950, 2, 0.10, 'Active', '20260101000000000', 2);
+-- Stored transactions of Dan (4): 501 and 502 POS payments, 503 an online payment to ShopOnline, 504 a transfer to
+-- Carol (3) with its charging options.
+INSERT INTO Transactions (TranID, TranSimID, [Type], Status, SenderID, ReceiverID, MerchantUserID, SenderName, ReceiverName, SenderAccount, ReceiverAccount,
+  Amount, Tips, Currency, DrAmount, CrAmount, DrCurrency, CrCurrency, Rate, CrossRate, DrCharge, CrCharge, ChannelID,
+  TimeStampCreated, TimeStampTreated, ReferenceNo, ErrCode, isReconciled) VALUES
+  (501, 261201100000000501, 'C_WalletToMerchantPOS', 'APPROVED', 4, 900, 0, 'Dan Moreau', 'CSC', 'W10004', 'M900', 40, 0, 'EUR', 40, 40, 'EUR', 'EUR', 0, 0, 0, 0, 7, '261201100000000', '261201100000000', '000000000501', 0, 0),
+  (502, 261201100000000502, 'C_WalletToMerchantPOS', 'APPROVED', 4, 900, 0, 'Dan Moreau', 'CSC', 'W10004', 'M900', 30, 0, 'EUR', 30, 30, 'EUR', 'EUR', 0, 0, 0, 0, 7, '261201100000000', '261201100000000', '000000000502', 0, 0),
+  (503, 261201100000000503, 'C_WalletToMerchantOnline', 'APPROVED', 4, 950, 0, 'Dan Moreau', 'ShopOnline', 'W10004', 'M950', 50, 0, 'EUR', 50, 50, 'EUR', 'EUR', 0, 0, 0, 0, 7, '261201100000000', '261201100000000', '000000000503', 0, 0),
+  (504, 261201100000000504, 'WalletToWallet', 'APPROVED', 4, 3, 0, 'Dan Moreau', 'Carol Petit', 'W10004', 'W10003', 100, 0, 'EUR', 100, 100, 'EUR', 'EUR', 0, 0, 0, 0, 7, '261201100000000', '261201100000000', '000000000504', 0, 0);
+INSERT INTO Transaction_ChargingOption (tranSimID, OperationId, FeePercentageOnSender, FeePercentageOnReceiver, FlatFeeOnSender, FlatFeeOnReceiver)
+  VALUES (261201100000000504, 1, 1, 2, 0.50, 0);

@@ -1079,6 +1079,7 @@ namespace velvoVel.Repositories
                         TransOption.OperationId = rdr["OperationId"] == DBNull.Value ? 0 : int.Parse(rdr["OperationId"].ToString());
 
                         TransOption.FeePercentageOnSender = rdr["FeePercentageOnSender"] == DBNull.Value ? 0 : decimal.Parse(rdr["FeePercentageOnSender"].ToString());
+                        TransOption.FeePercentageOnReceiver = rdr["FeePercentageOnReceiver"] == DBNull.Value ? 0 : decimal.Parse(rdr["FeePercentageOnReceiver"].ToString());
                         TransOption.FlatFeeOnReceiver = rdr["FlatFeeOnReceiver"] == DBNull.Value ? 0 : decimal.Parse(rdr["FlatFeeOnReceiver"].ToString());
                         TransOption.FlatFeeOnSender = rdr["FlatFeeOnSender"] == DBNull.Value ? 0 : decimal.Parse(rdr["FlatFeeOnSender"].ToString());
 
