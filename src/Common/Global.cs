@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Configuration;
 using System.Net.Mail;
 using System.Runtime.Caching;
 using System.Text;
@@ -355,6 +356,11 @@ namespace velvoVel.Common
                 using (MailMessage message = new MailMessage())
                 using (SmtpClient client = new SmtpClient())
                 {
+                    // Mono's SmtpClient reads the host but not the delivery method of system.net/mailSettings.
+                    SmtpSection settings = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                    client.DeliveryMethod = settings.DeliveryMethod;
+                    if (settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                        client.PickupDirectoryLocation = settings.SpecifiedPickupDirectory.PickupDirectoryLocation;
                     foreach (string address in to.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
                         message.To.Add(address.Trim());
                     if (!String.IsNullOrEmpty(cc))

@@ -29,7 +29,7 @@ namespace velvoVel.Tests
         {
             if (Directory.Exists(Folder))
                 Directory.Delete(Folder, true);
-            Directory.CreateDirectory(Folder);
+            Directory.CreateDirectory(Path.Combine(Folder, "mail"));
             string tests = Path.Combine(Root, "tests", "velvoVel.Tests");
             Start("SqlServer", 14331, Folder + "/velvoVel.db " + Path.Combine(Root, "db", "schema.sql") + " " + Path.Combine(Root, "db", "data.sql") + " " + Path.Combine(tests, "testdata.sql"));
             Start("PushService", 18091, ConfigurationManager.AppSettings["PushRecordFile"]);

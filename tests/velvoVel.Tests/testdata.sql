@@ -48,3 +48,6 @@ INSERT INTO Transactions (TranID, TranSimID, [Type], Status, SenderID, ReceiverI
   (504, 261201100000000504, 'WalletToWallet', 'APPROVED', 4, 3, 0, 'Dan Moreau', 'Carol Petit', 'W10004', 'W10003', 100, 0, 'EUR', 100, 100, 'EUR', 'EUR', 0, 0, 0, 0, 7, '261201100000000', '261201100000000', '000000000504', 0, 0);
 INSERT INTO Transaction_ChargingOption (tranSimID, OperationId, FeePercentageOnSender, FeePercentageOnReceiver, FlatFeeOnSender, FlatFeeOnReceiver)
   VALUES (261201100000000504, 1, 1, 2, 0.50, 0);
+
+-- Alice's card has blacklisted one merchant.
+INSERT INTO User_Cards_MerchantBlacklist (CardID, MCC, MerchantName, Status, BOStatus, DateCreated) VALUES (101, 5999, 'Bad Shop', 'Active', 'Approved', '20261201000000000');
