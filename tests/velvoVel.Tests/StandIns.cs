@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using System.Data.SqlClient;
 using System.Web.Http;
 using Newtonsoft.Json;
@@ -27,6 +28,17 @@ namespace velvoVel.Tests
 
         public StandIns()
         {
+            // Under Mono, System.Web's configuration takes over ConfigurationManager once the site's code touches it (the
+            // SOAP client does). As in the web host, it then reads Web.config (a copy of App.config) of the application.
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+            // Mono's settings provider reads machine.config outside a web host: hand Properties.Settings the push
+            // service's address that App.config holds, as the web host's provider reads it from Web.config.
+            XmlDocument config = new XmlDocument();
+            config.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            SettingsBase settings = (SettingsBase)typeof(WebApiConfig).Assembly.GetType("velvoVel.Properties.Settings").GetProperty("Default").GetValue(null);
+            settings["velvoVel_PushNotificationMPService_MP"] = config.SelectSingleNode("//setting[@name='velvoVel_PushNotificationMPService_MP']/value").InnerText;
             if (Directory.Exists(Folder))
                 Directory.Delete(Folder, true);
             Directory.CreateDirectory(Path.Combine(Folder, "mail"));

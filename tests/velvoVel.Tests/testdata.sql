@@ -3,14 +3,14 @@
 
 -- 1 Alice: virtual card 4111110000000011 active, 1000.00 EUR.
 -- 2 Bob: virtual card 4111110000000029 active, physical card 4111110000000037 pending (shipped).
--- 3 Carol: virtual card 4111110000000045 blocked, physical card 4111110000000052 active.
+-- 3 Carol: virtual card 4111110000000045 blocked, physical card 4111110000000052 active; reads a non-Latin script.
 -- 4 Dan: virtual card 4111110000000060 active, an even number of blocked cards.
 -- 5 Eve: virtual card 4111110000000078 active, no money.
 -- 6 Frank: virtual card 4111110000000086 blocked, physical card 4111110000000094 pending (shipped).
 INSERT INTO user_master (UserID, MobileNo, fname, lname, isLatinText, Token, Model, isMBUser, AppVersion, email, isEmailValid, status) VALUES
   (1, '33600000001', 'Alice', 'Martin', 1, 'token-alice', 'iPhone', 1, '4.30.30', 'alice@example.com', 1, 'Active'),
   (2, '33600000002', 'Bob', 'Durand', 1, 'token-bob', 'Pixel', 1, '4.30.30', 'bob@example.com', 1, 'Active'),
-  (3, '33600000003', 'Carol', 'Petit', 1, 'token-carol', 'iPhone', 1, '4.30.30', 'carol@example.com', 1, 'Active'),
+  (3, '33600000003', 'Carol', 'Petit', 0, 'token-carol', 'iPhone', 1, '4.30.30', 'carol@example.com', 1, 'Active'),
   (4, '33600000004', 'Dan', 'Moreau', 1, 'token-dan', 'Pixel', 1, '4.30.30', 'dan@example.com', 1, 'Active'),
   (5, '33600000005', 'Eve', 'Simon', 1, 'token-eve', 'iPhone', 1, '4.30.30', 'eve@example.com', 1, 'Active'),
   (6, '33600000006', 'Frank', 'Laurent', 1, 'token-frank', 'Pixel', 1, '4.30.30', 'frank@example.com', 1, 'Active');
