@@ -7,18 +7,20 @@
 -- 4 Dan: virtual card 4111110000000060 active, an even number of blocked cards.
 -- 5 Eve: virtual card 4111110000000078 active, no money.
 -- 6 Frank: virtual card 4111110000000086 blocked, physical card 4111110000000094 pending (shipped).
+-- 7 Grace: virtual card 4111110000000102 blocked, physical card 4111110000000110 active.
 INSERT INTO user_master (UserID, MobileNo, fname, lname, isLatinText, Token, Model, isMBUser, AppVersion, email, isEmailValid, status) VALUES
   (1, '33600000001', 'Alice', 'Martin', 1, 'token-alice', 'iPhone', 1, '4.30.30', 'alice@example.com', 1, 'Active'),
   (2, '33600000002', 'Bob', 'Durand', 1, 'token-bob', 'Pixel', 1, '4.30.30', 'bob@example.com', 1, 'Active'),
   (3, '33600000003', 'Carol', 'Petit', 0, 'token-carol', 'iPhone', 1, '4.30.30', 'carol@example.com', 1, 'Active'),
   (4, '33600000004', 'Dan', 'Moreau', 1, 'token-dan', 'Pixel', 1, '4.30.30', 'dan@example.com', 1, 'Active'),
   (5, '33600000005', 'Eve', 'Simon', 1, 'token-eve', 'iPhone', 1, '4.30.30', 'eve@example.com', 1, 'Active'),
-  (6, '33600000006', 'Frank', 'Laurent', 1, 'token-frank', 'Pixel', 1, '4.30.30', 'frank@example.com', 1, 'Active');
+  (6, '33600000006', 'Frank', 'Laurent', 1, 'token-frank', 'Pixel', 1, '4.30.30', 'frank@example.com', 1, 'Active'),
+  (7, '33600000007', 'Grace', 'Roux', 1, 'token-grace', 'iPhone', 1, '4.30.30', 'grace@example.com', 1, 'Active');
 INSERT INTO wallets (UserID, AcctNo, Number, MaxBalanceAmount, AllowSuppCashWithdrawal) VALUES
   (1, 10001, 'W10001', 5000, 1), (2, 10002, 'W10002', 5000, 1), (3, 10003, 'W10003', 5000, 1),
-  (4, 10004, 'W10004', 5000, 1), (5, 10005, 'W10005', 5000, 1), (6, 10006, 'W10006', 5000, 1);
+  (4, 10004, 'W10004', 5000, 1), (5, 10005, 'W10005', 5000, 1), (6, 10006, 'W10006', 5000, 1), (7, 10007, 'W10007', 5000, 1);
 INSERT INTO User_Balance (UserID, WS_DrBalance, WS_CrBalance, HeldBalance, CreditLimit, DateChanged) VALUES
-  (1, 0, 1000, 0, 0, ''), (2, 0, 200, 0, 0, ''), (3, 0, 200, 0, 0, ''), (4, 0, 200, 0, 0, ''), (5, 0, 0, 0, 0, ''), (6, 0, 200, 0, 0, '');
+  (1, 0, 1000, 0, 0, ''), (2, 0, 200, 0, 0, ''), (3, 0, 200, 0, 0, ''), (4, 0, 200, 0, 0, ''), (5, 0, 0, 0, 0, ''), (6, 0, 200, 0, 0, ''), (7, 0, 200, 0, 0, '');
 INSERT INTO User_Cards (CardID, AcctNo, CardNumber, Status, ProductReference, CSC_AcctNumber, PassCode, ExpiryDate, shipmentStatus,
   AllowATM, AllowPOS, AllowOnline, AllowInternational, AllowLocal, AllowLimit, Stopped, LimitAmount,
   ECommFrequency_Occurences, ECommFNSFrequency_Occurences, ECommFrequency_Hours, ECommFNSFrequency_Hours) VALUES
@@ -30,7 +32,9 @@ INSERT INTO User_Cards (CardID, AcctNo, CardNumber, Status, ProductReference, CS
   (401, 10004, 'fSSbfSvF/X8wT16//WZPwuQMnWPrYekV5P6OlAvCdeY=', 'Active', 'SKVICRD1', 'CSC10004', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
   (501, 10005, 'zQX5w2bAtEO/lPyWmgNIdlcW4qsl6teKzugLc4tueNE=', 'Active', 'SKVICRD1', 'CSC10005', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
   (601, 10006, 'LODPNLtMnAW5AgaZHjtZGlLHHqgEdNXrHT7C00soGzM=', 'Blocked', 'SKVICRD1', 'CSC10006', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
-  (602, 10006, '9ZNmjnIFTHbSOdXqIhHMkpZuIJim6LxkutrxSnDJLho=', 'Pending', 'SKPHCRD1', 'CSC10006', '', '2912', '5', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0);
+  (602, 10006, '9ZNmjnIFTHbSOdXqIhHMkpZuIJim6LxkutrxSnDJLho=', 'Pending', 'SKPHCRD1', 'CSC10006', '', '2912', '5', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
+  (701, 10007, 'nyFg9xkzFW1sv7cnyOPPVLJZmbRFwVbQ/RchdzjAE20=', 'Blocked', 'SKVICRD1', 'CSC10007', '', '2912', '', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0),
+  (702, 10007, 'B4opasj+YeLbQYVix6DvN+cQys9XR5LH/tFmCOl5hLY=', 'Active', 'SKPHCRD1', 'CSC10007', '6610', '2912', '6', 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0);
 
 -- Fees: an online shop with a static commission and a MERCHANT fee on online payments it receives.
 INSERT INTO Merchant_Master (MerchantID, MerchantName, Description, WalletNumber) VALUES (950, 'ShopOnline', 'Online shop', 'M950');

@@ -202,7 +202,7 @@ namespace velvoVel.Repositories
                                 if (string.IsNullOrEmpty(UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().PassCode))
                                 {
                                     bool mailSent = Global.getInstance().SendNewMailReport(Global.getInstance().emailsToAlert, "Missing PassCode", "Physical Card Activated with missing PassCode for UserID: " + UserID + "\r\nDate&Time: " + DateTime.Now.ToString(), false, "", "", false);
-                                    string last4Digits = new AESEncDecryption().AesDecryptString(UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().CardNumber, "<CARD_NUMBER_ENCRYPTION_KEY>");
+                                    string last4Digits = new AESEncDecryption().AesDecryptString(UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().CardNumber, "CARD_AES_KEY_PLACEHOLDER");
                                     response.Last4Digits = last4Digits.Substring(last4Digits.Length - 4);
                                     response.FlagCode = 59;
                                     passCodeMissing = true;
@@ -214,7 +214,7 @@ namespace velvoVel.Repositories
                                 if (CardStatus == 0)
                                 {
                                     response.Passcode = UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().PassCode;
-                                    string last4Digits = new AESEncDecryption().AesDecryptString(UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().CardNumber, "<CARD_NUMBER_ENCRYPTION_KEY>");
+                                    string last4Digits = new AESEncDecryption().AesDecryptString(UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().CardNumber, "CARD_AES_KEY_PLACEHOLDER");
                                     response.Last4Digits = last4Digits.Substring(last4Digits.Length - 4);
                                 }
                             }
@@ -1299,7 +1299,7 @@ namespace velvoVel.Repositories
             try
             {
                 AESEncDecryption _AESEncDecryption = new AESEncDecryption();
-                string cardNumberDecrypted = _AESEncDecryption.AesDecryptString(cardNumber, "<CARD_NUMBER_ENCRYPTION_KEY>");
+                string cardNumberDecrypted = _AESEncDecryption.AesDecryptString(cardNumber, "CARD_AES_KEY_PLACEHOLDER");
                 string currentPinDecrypted = _AESEncDecryption.AesDecryptString(currentPin, "<PIN_ENCRYPTION_KEY>");
                 string newPinDecrypted = _AESEncDecryption.AesDecryptString(newPin, "<PIN_ENCRYPTION_KEY>");
 
