@@ -76,7 +76,7 @@ string ClearPin(string pinBlock, string pan)
 {
     byte[] encrypted = Convert.FromHexString(Encoding.UTF8.GetString(Convert.FromBase64String(pinBlock)));
     using TripleDES des = TripleDES.Create();
-    des.Key = zpk;
+    des.Key = zpk.Length == 16 ? zpk.Concat(zpk.Take(8)).ToArray() : zpk; // a double-length key as K1 K2 K1
     byte[] block = des.DecryptEcb(encrypted, PaddingMode.None);
     byte[] panBlock = Convert.FromHexString("0000" + pan.Substring(pan.Length - 13, 12));
     string clear = Convert.ToHexString(block.Zip(panBlock, (a, b) => (byte)(a ^ b)).ToArray());
