@@ -17,7 +17,7 @@ string connectionString = new SqliteConnectionStringBuilder { DataSource = datab
 if (!File.Exists(databaseFile))
 {
     using var init = new Session(connectionString);
-    init.Execute("create table __procedures (name varchar(128) primary key collate nocase, parameters text, body text)", new TokenWriter(), false);
+    init.Execute("create table __procedures (name varchar(128) primary key, parameters text, body text)", new TokenWriter(), false);
     foreach (string file in args.Skip(2))
     {
         foreach (string batch in Regex.Split(File.ReadAllText(file), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
@@ -285,7 +285,6 @@ class Session : IDisposable
     /// <summary>Runs one statement. Returns the DONE token's command and row count, or null when it sends none.</summary>
     (ushort, long)? Statement(List<Token> s, Action beforeResults, TokenWriter output)
     {
-        if (s[0].Is("SET")) return null;
         if (s[0].Is("DECLARE"))
         {
             string name = s[1].Text.ToLowerInvariant();
@@ -321,7 +320,7 @@ class Session : IDisposable
             return null;
         }
 
-        ushort curCmd = s[0].Is("INSERT") ? (ushort)0xC3 : s[0].Is("UPDATE") ? (ushort)0xC5 : s[0].Is("DELETE") ? (ushort)0xC4 : (ushort)0xC1;
+        ushort curCmd = s[0].Is("INSERT") ? (ushort)0xC3 : s[0].Is("UPDATE") ? (ushort)0xC5 : (ushort)0xC1;
         string into = null;
         if (curCmd == 0xC3 || curCmd == 0xC5)
         {

@@ -20,7 +20,7 @@ static class TSql
         @"(?<space>\s+|--[^\n]*|/\*.*?\*/)|(?<string>N?'(?:[^']|'')*')|(?<word>\[[^\]]*\]|""[^""]*""|[A-Za-z_#][A-Za-z0-9_#$]*)|(?<variable>@@?[A-Za-z0-9_#$]+)|(?<number>\d+(?:\.\d+)?)|(?<punct><>|<=|>=|!=|.)",
         RegexOptions.Singleline | RegexOptions.Compiled);
 
-    static readonly HashSet<string> StatementStarts = new(StringComparer.OrdinalIgnoreCase) { "DECLARE", "INSERT", "UPDATE", "DELETE", "SELECT", "CREATE", "SET" };
+    static readonly HashSet<string> StatementStarts = new(StringComparer.OrdinalIgnoreCase) { "DECLARE", "INSERT", "UPDATE", "SELECT", "CREATE" };
     static readonly HashSet<string> CharTypes = new(StringComparer.OrdinalIgnoreCase) { "char", "varchar", "nchar", "nvarchar", "text", "ntext" };
 
     public static List<Token> Tokenize(string sql)
@@ -62,9 +62,8 @@ static class TSql
             {
                 List<Token> solid = Solid(current);
                 bool insertAwaitingSelect = solid[0].Is("INSERT") && !solid.Any(x => x.Is("VALUES"));
-                bool partOfUpdate = t.Is("SET") && solid[0].Is("UPDATE");
                 bool afterSetOperator = solid[^1].Is("UNION") || solid[^1].Is("ALL") || solid[^1].Is("EXCEPT") || solid[^1].Is("INTERSECT");
-                if (!(t.Is("SELECT") && (insertAwaitingSelect || afterSetOperator)) && !partOfUpdate && !solid[0].Is("CREATE")) Flush();
+                if (!(t.Is("SELECT") && (insertAwaitingSelect || afterSetOperator)) && !solid[0].Is("CREATE")) Flush();
             }
             current.Add(t);
         }
@@ -127,7 +126,6 @@ static class TSql
                 continue;
             }
             if (t.Is("JSON_VALUE")) { result.Add(new Token(TokenKind.Word, "json_extract")); continue; }
-            if (t.Is("ISNULL")) { result.Add(new Token(TokenKind.Word, "ifnull")); continue; }
             result.Add(t);
         }
         return TopToLimit(result);
