@@ -77,23 +77,15 @@ namespace velvoVel.Tests
             Assert.Equal(144, (int)noFunds["FlagCode"]);
         }
 
-        static long PayAt(string mcc, string merchant, string trace)
+        static long PayAt(string mcc, string merchant)
         {
-            JObject payment = JObject.FromObject(new
-            {
-                CardNumber = "4111110000000011", AccountIdentification1 = "10001", TransactionType = "C_WalletToMerchantPOS",
-                TransactionAmount = "000000000300", TransactionCurrency = "978", SettlementAmount = "000000000300", SettlementCurrency = "978",
-                ConversionRate = "61000000", MessageType = "0100", SystemTraceAuditNumber = trace, TransactionDate = "1210", TransactionTime = "140000",
-                RetrievalReferenceNo = "RRN000" + trace,
-                MerchantDetails = new { MerchantType = mcc, CardAcceptorNameAndLocation = new { InstitutionMerchantNameConsumerName = merchant, Country = "FR" } }
-            });
-            return long.Parse((string)Api.Post("PushTransaction", payment)["Data"]["TranSimIDFull"]);
+            return long.Parse((string)Api.Post("PushTransaction", TransactionTests.Payment(300, mcc: mcc, merchant: merchant))["Data"]["TranSimIDFull"]);
         }
 
         [Fact]
         public void MerchantOfACardTransactionIsBlacklistedThenRemoved()
         {
-            long tranSimID = PayAt("5462", "Bakery Paul", "300001");
+            long tranSimID = PayAt("5462", "Bakery Paul");
             JObject added = Api.Post("BlackListMerchant", new { TranSimID = tranSimID, isBlackListed = "false" });
             Assert.Equal(0, (int)added["GlobalCode"]);
             Assert.Equal((int)ErrorCodes.MERCHANT_BLACKLIST_SUCCESS, (int)added["FlagCode"]);
@@ -108,7 +100,7 @@ namespace velvoVel.Tests
         [Fact]
         public void MerchantAlreadyBlacklistedIsADuplicate()
         {
-            long tranSimID = PayAt("5732", "Tech Store", "300002");
+            long tranSimID = PayAt("5732", "Tech Store");
             Api.Post("BlackListMerchant", new { TranSimID = tranSimID, isBlackListed = "false" });
             JObject again = Api.Post("BlackListMerchant", new { TranSimID = tranSimID, isBlackListed = "false" });
             Assert.Equal(1, (int)again["GlobalCode"]);

@@ -7,11 +7,6 @@ namespace velvoVel.Tests
     [Collection("StandIns")]
     public class FeesTests
     {
-        static decimal UserBalance(int userID)
-        {
-            return Db.Decimal("select WS_CrBalance - WS_DrBalance from User_Balance where UserID = @p0", userID);
-        }
-
         static decimal FeesAccountBalance()
         {
             return Db.Decimal("select Balance from SysAccounts where Description = 'Fees'");
@@ -40,12 +35,12 @@ namespace velvoVel.Tests
         [Fact]
         public void PushFeeBooksTheSenderFeeFromTheUserToTheFeesAccount()
         {
-            decimal user = UserBalance(4), fees = FeesAccountBalance();
+            decimal user = Db.UserBalance(4), fees = FeesAccountBalance();
             JObject response = Api.Post("PushFee", new { tranID = 501, doGetFee = "true" });
             Assert.Equal(0, (int)response["GlobalCode"]);
             Assert.Equal(12, (int)response["FlagCode"]);
             Assert.Equal(0.50m, Db.Decimal("select DrAmount from Transactions where TranSimID = 261201100000000501 and Type = 'Fee' and Status = 'APPROVED'"));
-            Assert.Equal(user - 0.50m, UserBalance(4));
+            Assert.Equal(user - 0.50m, Db.UserBalance(4));
             Assert.Equal(fees + 0.50m, FeesAccountBalance());
         }
 
@@ -53,25 +48,25 @@ namespace velvoVel.Tests
         public void ReverseFeeBooksTheFeesOfATransactionBack()
         {
             Api.Post("PushFee", new { tranID = 502, doGetFee = "true" });
-            decimal user = UserBalance(4), fees = FeesAccountBalance();
+            decimal user = Db.UserBalance(4), fees = FeesAccountBalance();
             JObject response = Api.Post("ReverseFee", new { transimId = 261201100000000502, UserID = 0, isFeeCard = "false" });
             Assert.Equal(0, (int)response["GlobalCode"]);
             Assert.Equal(19, (int)response["FlagCode"]);
             Assert.Equal(1, Db.Scalar("select count(*) from Transactions where TranSimID = 261201100000000502 and Type = 'Fee' and Status = 'REVERSED'"));
-            Assert.Equal(user + 0.50m, UserBalance(4));
+            Assert.Equal(user + 0.50m, Db.UserBalance(4));
             Assert.Equal(fees - 0.50m, FeesAccountBalance());
         }
 
         [Fact]
         public void PushSpecificFeeChargesTheCardHeldAmountForACard()
         {
-            decimal user = UserBalance(4), fees = FeesAccountBalance();
+            decimal user = Db.UserBalance(4), fees = FeesAccountBalance();
             JObject response = Api.Post("PushSpecificFee", new { SenderID = 4, Type = "FeeCard", SupplementaryID = "0" });
             Assert.Equal(0, (int)response["GlobalCode"]);
             Assert.Equal(20, (int)response["FlagCode"]);
             decimal cardFee = Global.getInstance().CardHeldAmount;
             Assert.Equal(cardFee, Db.Decimal("select DrAmount from Transactions where SenderID = 4 and Type = 'FeeCard' and Status = 'APPROVED'"));
-            Assert.Equal(user - cardFee, UserBalance(4));
+            Assert.Equal(user - cardFee, Db.UserBalance(4));
             Assert.Equal(fees + cardFee, FeesAccountBalance());
         }
 

@@ -25,14 +25,7 @@ namespace velvoVel.Tests
         [Fact]
         public void RejectedPaymentPushCarriesTheAmountAndTheMerchant()
         {
-            JObject payment = JObject.FromObject(new
-            {
-                CardNumber = "4111110000000078", AccountIdentification1 = "10005", TransactionType = "C_WalletToMerchantPOS",
-                TransactionAmount = "000000000725", TransactionCurrency = "978", SettlementAmount = "000000000725", SettlementCurrency = "978",
-                ConversionRate = "61000000", MessageType = "0100", SystemTraceAuditNumber = "200001", TransactionDate = "1210", TransactionTime = "130000",
-                RetrievalReferenceNo = "RRN000200001",
-                MerchantDetails = new { MerchantType = "5812", CardAcceptorNameAndLocation = new { InstitutionMerchantNameConsumerName = "Cafe Lumiere", Country = "FR" } }
-            });
+            JObject payment = TransactionTests.Payment(725, pan: "4111110000000078", acctNo: "10005", mcc: "5812", merchant: "Cafe Lumiere");
             Assert.Equal(31, (int)Api.Post("PushTransaction", payment)["FlagCode"]);
             Assert.Contains("5\ttoken-eve\t16\tYour card payment of 7.25 EUR at Cafe Lumiere (France) was declined: insufficient funds.", Pushes());
         }

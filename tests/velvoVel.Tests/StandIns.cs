@@ -142,5 +142,11 @@ namespace velvoVel.Tests
         {
             return Convert.ToDecimal(Scalar(sql, parameters));
         }
+
+        /// <summary>What was credited less what was debited to the user's wallet.</summary>
+        public static decimal UserBalance(int userID)
+        {
+            return Decimal("select WS_CrBalance - WS_DrBalance from User_Balance where UserID = @p0", userID);
+        }
     }
 }

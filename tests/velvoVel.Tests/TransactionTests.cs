@@ -12,7 +12,7 @@ namespace velvoVel.Tests
         static int stan = 100000;
 
         /// <summary>A card payment as the card processor sends it; amounts in EUR minor units.</summary>
-        static JObject Payment(long cents, string type = "C_WalletToMerchantPOS", string pan = "4111110000000011", string acctNo = "10001",
+        internal static JObject Payment(long cents, string type = "C_WalletToMerchantPOS", string pan = "4111110000000011", string acctNo = "10001",
             string currency = "978", string mcc = "5411", string merchant = "Corner Shop")
         {
             string amount = cents.ToString().PadLeft(12, '0');
@@ -46,11 +46,6 @@ namespace velvoVel.Tests
             return reversal;
         }
 
-        static decimal Balance(int userID)
-        {
-            return Db.Decimal("select WS_CrBalance - WS_DrBalance from User_Balance where UserID = @p0", userID);
-        }
-
         static decimal ProcessorBalance()
         {
             return Db.Decimal("select WS_CrBalance - WS_DrBalance from Merchant_Balance where MerchantID = 900");
@@ -59,14 +54,14 @@ namespace velvoVel.Tests
         [Fact]
         public void ApprovedPaymentDebitsTheHolderCreditsTheProcessorAndChargesTheFee()
         {
-            decimal before = Balance(1), processor = ProcessorBalance();
+            decimal before = Db.UserBalance(1), processor = ProcessorBalance();
             JObject response = Api.Post("PushTransaction", Payment(2000));
             Assert.Equal(0, (int)response["GlobalCode"]);
             Assert.Equal(1, (int)response["FlagCode"]);
             long tranSimID = long.Parse((string)response["Data"]["TranSimIDFull"]);
             Assert.Equal(20m, Db.Decimal("select DrAmount from Transactions where TranSimID = @p0 and Type = 'C_WalletToMerchantPOS' and Status = 'APPROVED'", tranSimID));
             Assert.Equal(0.50m, Db.Decimal("select DrAmount from Transactions where TranSimID = @p0 and Type = 'Fee'", tranSimID));
-            Assert.Equal(before - 20.50m, Balance(1));
+            Assert.Equal(before - 20.50m, Db.UserBalance(1));
             Assert.Equal(processor + 20m, ProcessorBalance());
         }
 
@@ -74,12 +69,12 @@ namespace velvoVel.Tests
         public void FullReversalBooksThePaymentAndItsFeeBack()
         {
             JObject payment = Payment(1500);
-            decimal before = Balance(1), processor = ProcessorBalance();
+            decimal before = Db.UserBalance(1), processor = ProcessorBalance();
             Api.Post("PushTransaction", payment);
             JObject response = Api.Post("ReverseTransaction", Reversal(payment));
             Assert.Equal(0, (int)response["GlobalCode"]);
             Assert.Equal(5, (int)response["FlagCode"]);
-            Assert.Equal(before, Balance(1));
+            Assert.Equal(before, Db.UserBalance(1));
             Assert.Equal(processor, ProcessorBalance());
         }
 
@@ -88,12 +83,12 @@ namespace velvoVel.Tests
         {
             JObject payment = Payment(3000);
             Api.Post("PushTransaction", payment);
-            decimal afterPayment = Balance(1);
+            decimal afterPayment = Db.UserBalance(1);
             JObject response = Api.Post("ReverseTransaction", Reversal(payment, 1000));
             Assert.Equal(5, (int)response["FlagCode"]);
             long tranSimID = long.Parse((string)response["Data"]["TranSimIDFull"]);
             Assert.Equal(20m, Db.Decimal("select DrAmount from Transactions where TranSimID = @p0 and Type = 'C_WalletToMerchantPOS' and Status = 'REVERSED'", tranSimID));
-            Assert.Equal(afterPayment + 20m + 0.50m, Balance(1));
+            Assert.Equal(afterPayment + 20m + 0.50m, Db.UserBalance(1));
         }
 
         [Fact]
@@ -114,17 +109,17 @@ namespace velvoVel.Tests
             Assert.Equal(1, (int)response["GlobalCode"]);
             Assert.Equal(31, (int)response["FlagCode"]);
             Assert.Equal(31, Db.Scalar("select ErrCode from Transactions where SenderID = 5 and Status = 'REJECTED' and DrAmount = 5"));
-            Assert.Equal(0m, Balance(5));
+            Assert.Equal(0m, Db.UserBalance(5));
         }
 
         [Fact]
         public void PaymentToAMerchantTheCardBlacklistedIsRejected()
         {
-            decimal before = Balance(1);
+            decimal before = Db.UserBalance(1);
             JObject response = Api.Post("PushTransaction", Payment(700, mcc: "5999", merchant: "Bad Shop"));
             Assert.Equal(232, (int)response["FlagCode"]);
             Assert.Equal("UserMerchantBlacklisted", Db.Scalar("select ErrDesc from Transactions where SenderID = 1 and Status = 'REJECTED' and ErrCode = 232"));
-            Assert.Equal(before, Balance(1));
+            Assert.Equal(before, Db.UserBalance(1));
         }
 
         [Fact]
