@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 root=$PWD
 run=/tmp/velvoVel
-zpk=$(sed -n 's/.*key="ZPK" value="\([0-9A-Fa-f]*\)".*/\1/p' src/Web.config)
+setting() { sed -n "s/.*key=\"$1\" value=\"\([^\"]*\)\".*/\1/p" src/Web.config | sed 's/&lt;/</g; s/&gt;/>/g'; }
 
 dotnet build velvoVel.sln -nologo -v quiet
 rm -rf "$run/velvoVel.db"* "$run/mail" "$run/csfiles" "$run/push.log"
@@ -19,7 +19,7 @@ dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 "$run/velvoVel.db" 
 wait_port 14330
 dotnet stubs/PushService/bin/Debug/net10.0/PushService.dll 18081 "$run/push.log" > "$run/logs/pushservice.log" 2>&1 &
 dotnet stubs/CardProcessor/bin/Debug/net10.0/CardProcessor.dll 18082 "Data Source=127.0.0.1,14330;User ID=velvoVel;Password=velvoVel;Encrypt=False" \
-    "$zpk" "<CVC_ENCRYPTION_KEY>" tests/velvoVel.Tests/cards.txt > "$run/logs/cardprocessor.log" 2>&1 &
+    "$(setting ZPK)" "$(setting CVC_ENCRYPTION_KEY)" tests/velvoVel.Tests/cards.txt > "$run/logs/cardprocessor.log" 2>&1 &
 fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000 > "$run/logs/fastcgi.log" 2>&1 &
 nginx -p "$root/" -c deploy/nginx.conf &
 wait_port 18081; wait_port 18082; wait_port 9000; wait_port 8080

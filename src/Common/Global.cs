@@ -33,6 +33,9 @@ namespace velvoVel.Common
         public bool isTrace { get; set; }
         public bool isProduction { get; set; }
         public string ZPK { get; set; }
+        public string CARD_NUMBER_ENCRYPTION_KEY { get; set; }
+        public string CVC_ENCRYPTION_KEY { get; set; }
+        public string PIN_ENCRYPTION_KEY { get; set; }
         public string CSC_POSTPIN_UPDATE { get; set; }
         public string PRODUCTION_CSC_POSTPIN_UPDATE { get; set; }
         public DateTime DateFromCampaignFreeSuppCard { get; set; }
@@ -56,6 +59,9 @@ namespace velvoVel.Common
             isTrace = bool.Parse(Setting("isTrace") ?? "false");
             isProduction = bool.Parse(Setting("isProduction") ?? "false");
             ZPK = Setting("ZPK");
+            CARD_NUMBER_ENCRYPTION_KEY = Setting("CARD_NUMBER_ENCRYPTION_KEY");
+            CVC_ENCRYPTION_KEY = Setting("CVC_ENCRYPTION_KEY");
+            PIN_ENCRYPTION_KEY = Setting("PIN_ENCRYPTION_KEY");
             CSC_POSTPIN_UPDATE = Setting("CSC_POSTPIN_UPDATE");
             PRODUCTION_CSC_POSTPIN_UPDATE = Setting("PRODUCTION_CSC_POSTPIN_UPDATE");
             DateFromCampaignFreeSuppCard = ParseSettingDate("DateFromCampaignFreeSuppCard");

@@ -164,7 +164,7 @@ namespace velvoVel.Repositories
                         cmd.CommandText = query;
 
                         cmd.Parameters.Clear();
-                        cmd.Parameters.AddWithValue("@CardNumber", aes.AesEncryptString(CardNumber, "CARD_AES_KEY_PLACEHOLDER"));
+                        cmd.Parameters.AddWithValue("@CardNumber", aes.AesEncryptString(CardNumber, Global.getInstance().CARD_NUMBER_ENCRYPTION_KEY));
                     }
                     else
                     {
@@ -172,7 +172,7 @@ namespace velvoVel.Repositories
                         cmd.CommandText = query;
 
                         cmd.Parameters.Clear();
-                        cmd.Parameters.AddWithValue("@CardNumber", aes.AesEncryptString(CardNumber, "CARD_AES_KEY_PLACEHOLDER"));
+                        cmd.Parameters.AddWithValue("@CardNumber", aes.AesEncryptString(CardNumber, Global.getInstance().CARD_NUMBER_ENCRYPTION_KEY));
                         cmd.Parameters.AddWithValue("@AcctNo", AcctNo);
                     }
                 }
@@ -182,7 +182,7 @@ namespace velvoVel.Repositories
                     cmd.CommandText = query;
 
                     cmd.Parameters.Clear();
-                    cmd.Parameters.AddWithValue("@CardNumber", aes.AesEncryptString(CardNumber, "CARD_AES_KEY_PLACEHOLDER"));
+                    cmd.Parameters.AddWithValue("@CardNumber", aes.AesEncryptString(CardNumber, Global.getInstance().CARD_NUMBER_ENCRYPTION_KEY));
                     cmd.Parameters.AddWithValue("@AcctNo", AcctNo);
                 }
 
@@ -237,7 +237,7 @@ namespace velvoVel.Repositories
                         user.LimitAmount = rdr["LimitAmount"] == DBNull.Value ? 0 : decimal.Parse(rdr["LimitAmount"].ToString());
                         user.MaxBalanceAmount = rdr["MaxBalanceAmount"] == DBNull.Value ? 0 : decimal.Parse(rdr["MaxBalanceAmount"].ToString());
                         user.CardStatus = rdr["CardStatus"] == DBNull.Value ? "" : rdr["CardStatus"].ToString();
-                        user.ActiveCardNumber = rdr["ActiveCardNumber"] == DBNull.Value ? "" : aes.AesDecryptString(rdr["ActiveCardNumber"].ToString(), "CARD_AES_KEY_PLACEHOLDER");
+                        user.ActiveCardNumber = rdr["ActiveCardNumber"] == DBNull.Value ? "" : aes.AesDecryptString(rdr["ActiveCardNumber"].ToString(), Global.getInstance().CARD_NUMBER_ENCRYPTION_KEY);
                         user.Email = rdr["Email"] == DBNull.Value ? "" : rdr["Email"].ToString();
                         user.IsAllowCardEmails = rdr["IsAllowCardEmails"] != DBNull.Value && bool.Parse(rdr["IsAllowCardEmails"].ToString());
                         user.isEmailValid = rdr["isEmailValid"] != DBNull.Value && bool.Parse(rdr["isEmailValid"].ToString());

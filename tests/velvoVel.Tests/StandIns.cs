@@ -45,7 +45,7 @@ namespace velvoVel.Tests
             string tests = Path.Combine(Root, "tests", "velvoVel.Tests");
             Start("SqlServer", 14331, Folder + "/velvoVel.db " + Path.Combine(Root, "db", "schema.sql") + " " + Path.Combine(Root, "db", "data.sql") + " " + Path.Combine(tests, "testdata.sql"));
             Start("PushService", 18091, ConfigurationManager.AppSettings["PushRecordFile"]);
-            Start("CardProcessor", 18092, "\"" + ConfigurationManager.ConnectionStrings["velvoVel"].ConnectionString + "\" " + ConfigurationManager.AppSettings["ZPK"] + " \"<CVC_ENCRYPTION_KEY>\" " + Path.Combine(tests, "cards.txt"));
+            Start("CardProcessor", 18092, "\"" + ConfigurationManager.ConnectionStrings["velvoVel"].ConnectionString + "\" " + ConfigurationManager.AppSettings["ZPK"] + " \"" + ConfigurationManager.AppSettings["CVC_ENCRYPTION_KEY"] + "\" " + Path.Combine(tests, "cards.txt"));
         }
 
         void Start(string stub, int port, string arguments)

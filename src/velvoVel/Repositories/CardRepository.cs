@@ -88,7 +88,7 @@ namespace velvoVel.Repositories
                             cmd.Parameters.Clear();
                             cmd.Parameters.AddWithValue("@Status1", "Blocked");
                             cmd.Parameters.AddWithValue("@Status2", "Active");
-                            cmd.Parameters.AddWithValue("@CVC", new AESEncDecryption().AesEncryptString(CVC.ToString(), "<CVC_ENCRYPTION_KEY>"));
+                            cmd.Parameters.AddWithValue("@CVC", new AESEncDecryption().AesEncryptString(CVC.ToString(), Global.getInstance().CVC_ENCRYPTION_KEY));
                             cmd.Parameters.AddWithValue("@UserID", UserID);
                             cmd.Parameters.AddWithValue("@ID1", UserCardLst[0].ID);
                             cmd.Parameters.AddWithValue("@ID2", UserCardLst[1].ID);
@@ -109,7 +109,7 @@ namespace velvoVel.Repositories
 
                             cmd.Parameters.Clear();
                             cmd.Parameters.AddWithValue("@Status", "Active");
-                            cmd.Parameters.AddWithValue("@CVC", new AESEncDecryption().AesEncryptString(CVC.ToString(), "<CVC_ENCRYPTION_KEY>"));
+                            cmd.Parameters.AddWithValue("@CVC", new AESEncDecryption().AesEncryptString(CVC.ToString(), Global.getInstance().CVC_ENCRYPTION_KEY));
                             cmd.Parameters.AddWithValue("@UserID", UserID);
                             cmd.Parameters.AddWithValue("@ID", UserCardLst[0].ID);
                             cmd.Parameters.AddWithValue("@ProductReference", "SKPHCRD1");
@@ -202,7 +202,7 @@ namespace velvoVel.Repositories
                                 if (string.IsNullOrEmpty(UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().PassCode))
                                 {
                                     bool mailSent = Global.getInstance().SendNewMailReport(Global.getInstance().emailsToAlert, "Missing PassCode", "Physical Card Activated with missing PassCode for UserID: " + UserID + "\r\nDate&Time: " + DateTime.Now.ToString(), false, "", "", false);
-                                    string last4Digits = new AESEncDecryption().AesDecryptString(UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().CardNumber, "CARD_AES_KEY_PLACEHOLDER");
+                                    string last4Digits = new AESEncDecryption().AesDecryptString(UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().CardNumber, Global.getInstance().CARD_NUMBER_ENCRYPTION_KEY);
                                     response.Last4Digits = last4Digits.Substring(last4Digits.Length - 4);
                                     response.FlagCode = 59;
                                     passCodeMissing = true;
@@ -214,7 +214,7 @@ namespace velvoVel.Repositories
                                 if (CardStatus == 0)
                                 {
                                     response.Passcode = UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().PassCode;
-                                    string last4Digits = new AESEncDecryption().AesDecryptString(UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().CardNumber, "CARD_AES_KEY_PLACEHOLDER");
+                                    string last4Digits = new AESEncDecryption().AesDecryptString(UserCardLst.Where(x => x.ProductReference.ToUpper() == "SKPHCRD1").FirstOrDefault().CardNumber, Global.getInstance().CARD_NUMBER_ENCRYPTION_KEY);
                                     response.Last4Digits = last4Digits.Substring(last4Digits.Length - 4);
                                 }
                             }
@@ -1077,7 +1077,7 @@ namespace velvoVel.Repositories
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("@UserID", UserID);
                 cmd.Parameters.AddWithValue("@Status", "Pending");
-                cmd.Parameters.AddWithValue("@CVC", _AESEncDecryption.AesEncryptString(CVC, "<CVC_ENCRYPTION_KEY>"));
+                cmd.Parameters.AddWithValue("@CVC", _AESEncDecryption.AesEncryptString(CVC, Global.getInstance().CVC_ENCRYPTION_KEY));
                 cmd.Parameters.AddWithValue("@DateCreated", DateTime.Now.ToString("yyyyMMddHHmmssfff"));
                 cmd.Connection = dbConn;
                 if (null != dbConn && dbConn.State == System.Data.ConnectionState.Open)
@@ -1299,9 +1299,9 @@ namespace velvoVel.Repositories
             try
             {
                 AESEncDecryption _AESEncDecryption = new AESEncDecryption();
-                string cardNumberDecrypted = _AESEncDecryption.AesDecryptString(cardNumber, "CARD_AES_KEY_PLACEHOLDER");
-                string currentPinDecrypted = _AESEncDecryption.AesDecryptString(currentPin, "<PIN_ENCRYPTION_KEY>");
-                string newPinDecrypted = _AESEncDecryption.AesDecryptString(newPin, "<PIN_ENCRYPTION_KEY>");
+                string cardNumberDecrypted = _AESEncDecryption.AesDecryptString(cardNumber, Global.getInstance().CARD_NUMBER_ENCRYPTION_KEY);
+                string currentPinDecrypted = _AESEncDecryption.AesDecryptString(currentPin, Global.getInstance().PIN_ENCRYPTION_KEY);
+                string newPinDecrypted = _AESEncDecryption.AesDecryptString(newPin, Global.getInstance().PIN_ENCRYPTION_KEY);
 
                 Global.getInstance().Log("", UserID, "UpdateCardPin", "START", "institutionNumber : " + institutionNumber + "- UserID : " + UserID.ToString());
 
