@@ -21,9 +21,9 @@ INSERT INTO Currency_CollateralCrossRate (ISOCurrencyFrom, ISOCurrencyTo, Collat
 INSERT INTO Currency_CollateralCrossRate (ISOCurrencyFrom, ISOCurrencyTo, CollateralCrossRate_Perc) VALUES ('840', '978', 1.5);
 INSERT INTO Currency_CollateralCrossRate (ISOCurrencyFrom, ISOCurrencyTo, CollateralCrossRate_Perc) VALUES ('826', '978', 1.5);
 
--- Card rules; ReversalTimeFrame_Minutes is read as seconds by ReverseTransaction.
+-- Card rules.
 INSERT INTO CardConfig (resetPINRequests_DaysFrequency, changePIN_HoursFrequency, changePIN_MinutesFrequency_OnFirstCall,
-  ExpectedWaitingTimeForPINSMS, ReversalTimeFrame_Minutes) VALUES (1, 24, 5, 2, 1800);
+  ExpectedWaitingTimeForPINSMS, ReversalTimeFrame_Minutes) VALUES (1, 24, 5, 2, 30);
 INSERT INTO CardEvents_Schedule (Day, Journee1, Journee2, ChangePINStarting, ChangePINEnding, isWeekend) VALUES ('MONDAY', '08:00', '16:00', '00:00', '23:59', 0);
 INSERT INTO CardEvents_Schedule (Day, Journee1, Journee2, ChangePINStarting, ChangePINEnding, isWeekend) VALUES ('TUESDAY', '08:00', '16:00', '00:00', '23:59', 0);
 INSERT INTO CardEvents_Schedule (Day, Journee1, Journee2, ChangePINStarting, ChangePINEnding, isWeekend) VALUES ('WEDNESDAY', '08:00', '16:00', '00:00', '23:59', 0);

@@ -114,6 +114,9 @@ namespace velvoVel.Tests
             Assert.Equal((int)ErrorCodes.SESSION_NULL, (int)Api.Post("UpdateCardStatus", new { UserID = 2, CardStatus = 1 }, null)["FlagCode"]);
             Assert.Equal((int)ErrorCodes.INVALID_CARD_STATUS, (int)Api.Post("UpdateCardStatus", new { UserID = 2, CardStatus = 99 })["FlagCode"]);
             Assert.Equal((int)ErrorCodes.INVALID_CARD_ELIGIBILITY_PARAM, (int)Api.Post("CheckCardEligibility", new { UserID = "1", SupplementaryID = "x" })["FlagCode"]);
+            Assert.Equal((int)ErrorCodes.INVALID_CARD_ELIGIBILITY_PARAM, (int)Api.Post("CheckCardEligibility", new { UserID = "x", SupplementaryID = "0" })["FlagCode"]);
+            Assert.Equal((int)ErrorCodes.CARD_ELIGIBILITY_REQ_NULL, (int)Api.Post("CheckCardEligibility", "null")["FlagCode"]);
+            Assert.Equal((int)ErrorCodes.REQ_NULL, (int)Api.Post("UpdateCardStatus", "null")["FlagCode"]);
             Assert.Equal((int)ErrorCodes.INVALID_ISBLACKLIST_PARAM, (int)Api.Post("BlackListMerchant", new { isBlackListed = "x" })["FlagCode"]);
         }
     }

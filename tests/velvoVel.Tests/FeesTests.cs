@@ -92,6 +92,26 @@ namespace velvoVel.Tests
         }
 
         [Fact]
+        public void AFeeThatFailsIsNotHiddenByALaterOneThatSucceeds()
+        {
+            // Sender 99 has no balance: its fee fails, the other fee of the transaction is still booked.
+            JObject options = Api.Post("PushFee", new { tranID = 506, doGetFee = "false" });
+            Assert.Equal(1, (int)options["GlobalCode"]);
+            Assert.Equal(150, (int)options["FlagCode"]);
+            Assert.Equal(2.00m, Db.Decimal("select DrAmount from Transactions where TranSimID = 261201100000000506 and Type = 'Fee' and SenderID = 3"));
+
+            JObject schedule = Api.Post("PushFee", new { tranID = 505, doGetFee = "true" });
+            Assert.Equal(1, (int)schedule["GlobalCode"]);
+            Assert.Equal(150, (int)schedule["FlagCode"]);
+            Assert.Equal(1.08m, Db.Decimal("select DrAmount from Transactions where TranSimID = 261201100000000505 and Type = 'FeeMerchant'"));
+
+            JObject reversal = Api.Post("ReverseFee", new { transimId = 261201100000000507, UserID = 0, isFeeCard = "false" });
+            Assert.Equal(1, (int)reversal["GlobalCode"]);
+            Assert.Equal(151, (int)reversal["FlagCode"]);
+            Assert.Equal(1, Db.Scalar("select count(*) from Transactions where TranSimID = 261201100000000507 and Type = 'FeeMerchant' and Status = 'REVERSED'"));
+        }
+
+        [Fact]
         public void FeeRoutesRefuseAMissingSessionAndBadInput()
         {
             Assert.Equal(127, (int)Api.Get("GetFee?tranId=0", null)["FlagCode"]);

@@ -12,7 +12,7 @@ namespace velvoVel.Tests
         /// <summary>A PIN as the mobile app sends it.</summary>
         static string Pin(string pin)
         {
-            return new AESEncDecryption().AesEncryptString(pin, "<PIN_ENCRYPTION_KEY>");
+            return new AESEncDecryption().AesEncryptString(pin, Global.getInstance().PIN_ENCRYPTION_KEY);
         }
 
         static JObject ChangePin(int userID, string currentPin, string newPin, string appVersion = "4.30.30")
@@ -63,6 +63,8 @@ namespace velvoVel.Tests
         {
             Assert.Equal((int)ErrorCodes.CHANGE_PIN_OBDX_LISTENER_OFF, (int)ChangePin(1, "1111", "2222", "4.20.00")["FlagCode"]);
             Assert.Equal(1, Db.Scalar("select count(*) from User_Cards_ChangePINRequest where UserID = 1"));
+            // Versions are compared part by part: 4.5.0 is older than 4.30.22.
+            Assert.Equal((int)ErrorCodes.CHANGE_PIN_OBDX_LISTENER_OFF, (int)ChangePin(4, "1111", "2222", "4.5.0")["FlagCode"]);
         }
 
         [Fact]

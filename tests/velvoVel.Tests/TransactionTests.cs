@@ -92,6 +92,28 @@ namespace velvoVel.Tests
         }
 
         [Fact]
+        public void ReversalIsRefusedOnceItsTimeFrameInMinutesHasPassed()
+        {
+            JObject payment = Payment(1100);
+            Api.Post("PushTransaction", payment);
+            JObject reversal = Reversal(payment);
+            reversal["isSentTimeStamp"] = true;
+            reversal["TimeStamp"] = DateTime.Now.AddMinutes(40).ToString("yyyyMMddHHmmssfff");
+            Assert.Equal(236, (int)Api.Post("ReverseTransaction", reversal)["FlagCode"]);
+            reversal["TimeStamp"] = DateTime.Now.AddMinutes(5).ToString("yyyyMMddHHmmssfff");
+            Assert.Equal(5, (int)Api.Post("ReverseTransaction", reversal)["FlagCode"]);
+        }
+
+        [Fact]
+        public void AnOldAppVersionKeepsTheOldCardRules()
+        {
+            // Henry's app 4.4.0 is older than 4.30.27 and 4.20.55: his limit applies only once turned on, and POS
+            // payments follow the local and international switches.
+            Assert.Equal(1, (int)Api.Post("PushTransaction", Payment(2000, pan: "4111110000000128", acctNo: "10008"))["FlagCode"]);
+            Assert.Equal(1, (int)Api.Post("PushTransaction", Payment(500, pan: "4111110000000128", acctNo: "10008"))["FlagCode"]);
+        }
+
+        [Fact]
         public void MiniStatementListsThePayments()
         {
             Api.Post("PushTransaction", Payment(1234));
@@ -100,6 +122,8 @@ namespace velvoVel.Tests
             Assert.Equal(3, (int)response["FlagCode"]);
             Assert.Equal("978", (string)response["Data"]["CurrencyCode"]);
             Assert.Contains(DateTime.Now.ToString("yyMMdd") + "\\000000001234\\DEBIT\\POS", (string)response["Data"]["AdditionalData"]);
+            string log = Path.Combine(StandIns.Folder, "logs", "velvoVel_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+            Assert.EndsWith("| PAN | ************0011", File.ReadAllLines(log).Last(l => l.Contains("| GetMiniStatement | START |")));
         }
 
         [Fact]

@@ -173,8 +173,14 @@ namespace velvoVel.Repositories
                             }
                             else
                             {
+                                Common.FeesResponse<Object> failedResponse = null;
                                 for (int i = 0; i < feesList.Count; i++)
                                 {
+                                    if (response.GlobalCode == 1 && failedResponse == null)
+                                    {
+                                        failedResponse = response;
+                                        response = new Common.FeesResponse<object>();
+                                    }
                                     if (feesList.ElementAt(i).Operation != null && feesList.ElementAt(i).Operation.OperationType == "SENDER")
                                     {
                                         if (dbTrx.Type.Contains("C_"))
@@ -374,6 +380,10 @@ namespace velvoVel.Repositories
                                         response.Message = "An error has occurred";
                                     }
                                 }
+                                if (failedResponse != null)
+                                {
+                                    response = failedResponse;
+                                }
                             }
                         }
                     }
@@ -485,7 +495,8 @@ namespace velvoVel.Repositories
                                 response.Message = "An error has occurred";
                             }
 
-
+                            Common.FeesResponse<Object> senderResponse = response;
+                            response = new Common.FeesResponse<object>();
                             feeReceiver = Math.Round((dbTrx.CrAmount * transChOpt.FeePercentageOnReceiver / 100) + transChOpt.FlatFeeOnReceiver, 2);
                             if (feeReceiver > 0)
                             {
@@ -582,6 +593,10 @@ namespace velvoVel.Repositories
                                 response.FlagCode = 111;
                                 response.Message = "An error has occurred";
                             }
+                            if (senderResponse.GlobalCode == 1)
+                            {
+                                response = senderResponse;
+                            }
                         }
                         else
                         {
@@ -629,8 +644,14 @@ namespace velvoVel.Repositories
                     if (listFeesTrx.Count > 0)
                     {
                         Transaction dbFeesTrx = null;
+                        Common.FeesResponse<Object> failedResponse = null;
                         for (int i = 0; i < listFeesTrx.Count(); i++)
                         {
+                            if (response.GlobalCode == 1 && failedResponse == null)
+                            {
+                                failedResponse = response;
+                                response = new Common.FeesResponse<object>();
+                            }
                             if (listFeesTrx[i].Type.Trim().ToUpper().Equals("FEE") ||
                                 listFeesTrx[i].Type.Trim().ToUpper().Equals("FEEMERCHANT") ||
                                 listFeesTrx[i].Type.Trim().ToUpper().Equals("FEECARD") ||
@@ -737,6 +758,10 @@ namespace velvoVel.Repositories
                                 response.FlagCode = 126;
                                 response.Message = "An error has occurred";
                             }
+                        }
+                        if (failedResponse != null)
+                        {
+                            response = failedResponse;
                         }
                     }
                     else

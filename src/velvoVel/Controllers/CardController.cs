@@ -39,7 +39,7 @@ namespace velvoVel.Controllers
                     if (!String.IsNullOrEmpty(Request.Headers.GetValues("Session").First()))
                         Session = Request.Headers.GetValues("Session").First();
                     //Log Details
-                    Global.getInstance().Log(Session, cardRequest.UserID, "UpdateCardStatus", "START", new String[] { "CardStatus", (cardRequest.CardStatus == 0 ? "I have received my card" : (cardRequest.CardStatus == 1 ? "Blocked" : "ResetPIN")) });
+                    Global.getInstance().Log(Session, cardRequest != null ? cardRequest.UserID : 0, "UpdateCardStatus", "START", new String[] { "CardStatus", cardRequest == null ? "" : (cardRequest.CardStatus == 0 ? "I have received my card" : (cardRequest.CardStatus == 1 ? "Blocked" : "ResetPIN")) });
                     if (cardRequest != null)
                     {
                         cardRequest.CVC = (String.IsNullOrEmpty(cardRequest.CVC) ? "" : cardRequest.CVC);
@@ -88,7 +88,7 @@ namespace velvoVel.Controllers
                         response.GlobalCode = (int)GlobalResponseCodes.ERROR;
                     }
                     //Log Details
-                    Global.getInstance().Log(Session, cardRequest.UserID, "UpdateCardStatus", "END", new String[] { "Response", Global.getInstance().serializeToJSON(response) });
+                    Global.getInstance().Log(Session, cardRequest != null ? cardRequest.UserID : 0, "UpdateCardStatus", "END", new String[] { "Response", Global.getInstance().serializeToJSON(response) });
                 }
                 else
                 {
@@ -101,7 +101,7 @@ namespace velvoVel.Controllers
             catch (Exception ex)
             {
                 //Log Details
-                Global.getInstance().Log(Session, cardRequest.UserID, "UpdateCardStatus", "ERROR", new String[] { "Exception Message", ex.Message });
+                Global.getInstance().Log(Session, cardRequest != null ? cardRequest.UserID : 0, "UpdateCardStatus", "ERROR", new String[] { "Exception Message", ex.Message });
                 return new Response { Message = "An error has occurred", FlagCode = (int)ErrorCodes.EXCEPTION, GlobalCode = (int)GlobalResponseCodes.ERROR };
             }
         }
@@ -112,10 +112,12 @@ namespace velvoVel.Controllers
         {
             String Session = "";
             Response response = null;
+            int userID;
+            Int32.TryParse(cardEligibilityRequest?.UserID, out userID);
             try
             {
                 //Log Details
-                Global.getInstance().Log(Session, Int32.Parse(cardEligibilityRequest.UserID), "CheckCardEligibility", "START", new String[] { "cardEligibilityRequest", Global.getInstance().serializeToJSON(cardEligibilityRequest) });
+                Global.getInstance().Log(Session, userID, "CheckCardEligibility", "START", new String[] { "cardEligibilityRequest", Global.getInstance().serializeToJSON(cardEligibilityRequest) });
                 response = new Response();
                 if (cardEligibilityRequest != null)
                 {
@@ -139,13 +141,13 @@ namespace velvoVel.Controllers
                     response.GlobalCode = (int)GlobalResponseCodes.ERROR;
                 }
                 //Log Details
-                Global.getInstance().Log(Session, Int32.Parse(cardEligibilityRequest.UserID), "CheckCardEligibility", "END", new String[] { "Response", Global.getInstance().serializeToJSON(response) });
+                Global.getInstance().Log(Session, userID, "CheckCardEligibility", "END", new String[] { "Response", Global.getInstance().serializeToJSON(response) });
                 return response;
             }
             catch (Exception ex)
             {
                 //Log Details
-                Global.getInstance().Log(Session, Int32.Parse(cardEligibilityRequest.UserID), "CheckCardEligibility", "ERROR", new String[] { "Exception Message", ex.Message });
+                Global.getInstance().Log(Session, userID, "CheckCardEligibility", "ERROR", new String[] { "Exception Message", ex.Message });
                 return new Response { Message = "An error has occurred", FlagCode = (int)ErrorCodes.CHECK_CARD_ELIGIBILITY_EXCEPTION, GlobalCode = (int)GlobalResponseCodes.ERROR };
             }
         }
@@ -173,7 +175,7 @@ namespace velvoVel.Controllers
                         if (!String.IsNullOrEmpty(resetPINRequestedAlready) && resetPINRequestedAlready == "NO")
                         {
                             string listenerStatus = "YES";
-                            if (String.IsNullOrEmpty(cardPinRequest.AppVersion) || (!String.IsNullOrEmpty(cardPinRequest.AppVersion) && cardPinRequest.AppVersion.CompareTo("4.30.22") <= 0))
+                            if (String.IsNullOrEmpty(cardPinRequest.AppVersion) || (!String.IsNullOrEmpty(cardPinRequest.AppVersion) && cardPinRequest.AppVersion.CompareVersionTo("4.30.22") <= 0))
                                 listenerStatus = cardRepository.ChangePINAlreadyRequested_OnFirstCall(cardPinRequest.UserID);
                             if (!String.IsNullOrEmpty(listenerStatus) && listenerStatus == "YES")
                             {

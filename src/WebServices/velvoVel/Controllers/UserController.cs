@@ -99,7 +99,7 @@ namespace velvoVel.Controllers
                         }
                         else
                         {
-                            if (user.CardStatus.ToUpper().Equals("PENDING"))
+                            if (user != null && user.CardStatus.ToUpper().Equals("PENDING"))
                             {
                                 Global.getInstance().NotifyUser(session, "GetBalance", "PendingCard", user, null, 48, true, false, false, NotificationTypes.Payment, td, "", null, true);
 
@@ -146,7 +146,7 @@ namespace velvoVel.Controllers
             }
         }
 
-        private static string MaskPan(string pan)
+        internal static string MaskPan(string pan)
         {
             if (String.IsNullOrEmpty(pan) || pan.Length <= 4)
                 return pan;

@@ -153,7 +153,7 @@ namespace velvoVel.Controllers
                                                                     {
                                                                         returnedError = "Card is stopped";
                                                                     }
-                                                                    else if ((user.AllowLimit && transaction.DrAmount > user.LimitAmount && user.AppVersion.CompareTo("4.30.27") <= 0) || (transaction.DrAmount > user.LimitAmount && user.AppVersion.CompareTo("4.30.27") > 0 && user.LimitAmount > 0))
+                                                                    else if ((user.AllowLimit && transaction.DrAmount > user.LimitAmount && user.AppVersion.CompareVersionTo("4.30.27") <= 0) || (transaction.DrAmount > user.LimitAmount && user.AppVersion.CompareVersionTo("4.30.27") > 0 && user.LimitAmount > 0))
                                                                     {
                                                                         returnedError = "Card limit amount exceeded";
                                                                     }
@@ -173,7 +173,7 @@ namespace velvoVel.Controllers
                                                                     }
                                                                     else if (transactionData.TransactionType.Equals("C_WalletToMerchantPOS"))
                                                                     {
-                                                                        if (user.AppVersion.CompareTo("4.20.55") <= 0)
+                                                                        if (user.AppVersion.CompareVersionTo("4.20.55") <= 0)
                                                                         {
                                                                             if (!user.AllowInternational && !transactionData.MerchantDetails.CardAcceptorNameAndLocation.Country.ToUpper().Equals("CY"))
                                                                             {
@@ -666,7 +666,7 @@ namespace velvoVel.Controllers
                                                 if (transactionData.isSentTimeStamp)
                                                 {
                                                     DateTime transactionDateTime2 = DateTime.ParseExact(transactionDateTime, "yyMMddHHmmssfff", null);
-                                                    if (transactionDateTime2.AddSeconds(Global.getInstance().cardConfig.ReversalTimeFrame_Minutes) <= DateTime.ParseExact(transactionData.TimeStamp, "yyyyMMddHHmmssfff", null))
+                                                    if (transactionDateTime2.AddMinutes(Global.getInstance().cardConfig.ReversalTimeFrame_Minutes) <= DateTime.ParseExact(transactionData.TimeStamp, "yyyyMMddHHmmssfff", null))
                                                     {
                                                         response.Message = "REJECTED";
                                                         response.FlagCode = 236;
@@ -911,7 +911,7 @@ namespace velvoVel.Controllers
 
             try
             {
-                Global.getInstance().Log(Session, user != null ? user.UserID : 0, "GetMiniStatement", "START", new string[] { "PAN", PAN });
+                Global.getInstance().Log(Session, user != null ? user.UserID : 0, "GetMiniStatement", "START", new string[] { "PAN", UserController.MaskPan(PAN) });
                 response = new Response();
 
                 if (Request.Headers.Contains("Session"))
@@ -949,7 +949,7 @@ namespace velvoVel.Controllers
                                 response.GlobalCode = 1;
                             }
                         }
-                        else if (user.CardStatus.ToUpper().Equals("PENDING"))
+                        else if (user != null && user.CardStatus.ToUpper().Equals("PENDING"))
                         {
                             Global.getInstance().NotifyUser(Session, "GetCardMiniStatement", "PendingCard", user, null, 48, true, false, false, UserInbox.NotificationTypes.Payment, transactionData, "", null, true);
                             response.Message = "An error has occurred";
