@@ -67,7 +67,9 @@ while (true)
     }
     catch (Exception ex)
     {
-        Reply(context, 500, new { error = ex.Message });
+        Console.WriteLine(context.Request.Url.AbsolutePath + ": " + ex);
+        try { Reply(context, 500, new { error = ex.Message }); }
+        catch (Exception) { } // the caller is gone: serve the next one
     }
 }
 
@@ -97,7 +99,9 @@ void ValidateCvcs()
                 while (reader.Read()) pending.Add((reader.GetInt32(0), reader["AcctNo"].ToString(), reader.GetString(2)));
             foreach (var (id, acctNo, cvc) in pending)
             {
-                bool match = cards.Any(c => c.AcctNo == acctNo && c.Cvc == Decrypt(cvc, cvcKey));
+                bool match;
+                try { match = cards.Any(c => c.AcctNo == acctNo && c.Cvc == Decrypt(cvc, cvcKey)); }
+                catch (CryptographicException) { match = false; } // not sent under the CVC key: rejected, not left pending
                 using var update = new SqlCommand("update user_cards_cvcvalidation set Status = @Status where ID = @ID", connection);
                 update.Parameters.AddWithValue("@Status", match ? "Approved" : "Rejected");
                 update.Parameters.AddWithValue("@ID", id);
@@ -105,7 +109,7 @@ void ValidateCvcs()
                 Console.WriteLine("CVC of account " + acctNo + ": " + (match ? "Approved" : "Rejected"));
             }
         }
-        catch (Exception ex) { Console.WriteLine("CVC validation: " + ex.Message); }
+        catch (Exception ex) { Console.WriteLine("CVC validation: " + ex); }
         Thread.Sleep(200);
     }
 }

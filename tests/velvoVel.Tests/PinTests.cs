@@ -24,8 +24,8 @@ namespace velvoVel.Tests
         public void PinIsChangedAtTheProcessorOnceInItsWindow()
         {
             JObject changed = ChangePin(3, "1234", "9876");
-            Assert.Equal(0, (int)changed["GlobalCode"]);
             Assert.Equal(10, (int)changed["FlagCode"]);
+            Assert.Equal(0, (int)changed["GlobalCode"]);
             Assert.Equal(Pin("9876"), Db.Scalar("select NewPIN from User_CardPIN where UserID = 3 and OldPin = @p0", Pin("1234")));
 
             JObject again = ChangePin(3, "9876", "5555");

@@ -24,7 +24,7 @@ namespace velvoVel.Tests
     {
         public const string Folder = "/tmp/velvoVel-tests";
         public static readonly string Root = FindRoot();
-        readonly List<Process> processes = new List<Process>();
+        static readonly Dictionary<string, Process> processes = new Dictionary<string, Process>();
 
         public StandIns()
         {
@@ -52,20 +52,38 @@ namespace velvoVel.Tests
         {
             string dll = Directory.GetFiles(Path.Combine(Root, "stubs", stub, "bin"), stub + ".dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
-            processes.Add(Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " " + arguments) { UseShellExecute = false }));
-            for (int i = 0; i < 200; i++)
+            // Each stand-in writes what it prints to logs/<stand-in>.log, as under ./start.sh.
+            Directory.CreateDirectory(Path.Combine(Folder, "logs"));
+            StreamWriter log = new StreamWriter(Path.Combine(Folder, "logs", stub + ".log")) { AutoFlush = true };
+            Process process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            process.OutputDataReceived += (sender, e) => { lock (log) log.WriteLine(e.Data); };
+            process.ErrorDataReceived += (sender, e) => { lock (log) log.WriteLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            processes.Add(stub, process);
+            for (int i = 0; i < 200 && !process.HasExited; i++)
             {
                 try
                 {
                     using (new TcpClient("127.0.0.1", port))
-                        return;
+                    {
+                        Thread.Sleep(200);
+                        if (!process.HasExited)
+                            return;
+                    }
                 }
                 catch (SocketException)
                 {
                     Thread.Sleep(100);
                 }
             }
-            throw new Exception(stub + " did not start");
+            throw new Exception(stub + " did not start: " + Log(stub));
+        }
+
+        static string Log(string stub)
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(Folder, "logs", stub + ".log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
         }
 
         static string FindRoot()
@@ -76,9 +94,16 @@ namespace velvoVel.Tests
             return dir;
         }
 
+        /// <summary>A stand-in that ended during the tests fails the requests that follow, with what it printed.</summary>
+        public static void CheckRunning()
+        {
+            foreach (KeyValuePair<string, Process> stub in processes.Where(p => p.Value.HasExited))
+                throw new Exception(stub.Key + " ended during the tests (exit code " + stub.Value.ExitCode + "): " + Log(stub.Key));
+        }
+
         public void Dispose()
         {
-            foreach (Process p in processes)
+            foreach (Process p in processes.Values)
             {
                 try { p.Kill(); } catch (InvalidOperationException) { }
             }
@@ -104,6 +129,7 @@ namespace velvoVel.Tests
 
         public static HttpResponseMessage Send(HttpMethod method, string url, object body = null, string session = "test-session")
         {
+            StandIns.CheckRunning();
             HttpRequestMessage request = new HttpRequestMessage(method, url);
             if (session != null)
                 request.Headers.Add("Session", session);
