@@ -66,11 +66,7 @@ namespace velvoVel.Tests
                 try
                 {
                     using (new TcpClient("127.0.0.1", port))
-                    {
-                        Thread.Sleep(200);
-                        if (!process.HasExited)
-                            return;
-                    }
+                        return;
                 }
                 catch (SocketException)
                 {
