@@ -88,7 +88,7 @@ namespace velvoVel.Repositories
                             cmd.Parameters.Clear();
                             cmd.Parameters.AddWithValue("@Status1", "Blocked");
                             cmd.Parameters.AddWithValue("@Status2", "Active");
-                            cmd.Parameters.AddWithValue("@CVC", new AESEncDecryption().AesEncryptString(CVC.ToString(), Global.getInstance().CVC_ENCRYPTION_KEY));
+                            cmd.Parameters.AddWithValue("@CVC", new AESEncDecryption().AesEncryptString(CVC, Global.getInstance().CVC_ENCRYPTION_KEY));
                             cmd.Parameters.AddWithValue("@UserID", UserID);
                             cmd.Parameters.AddWithValue("@ID1", UserCardLst[0].ID);
                             cmd.Parameters.AddWithValue("@ID2", UserCardLst[1].ID);
@@ -109,7 +109,7 @@ namespace velvoVel.Repositories
 
                             cmd.Parameters.Clear();
                             cmd.Parameters.AddWithValue("@Status", "Active");
-                            cmd.Parameters.AddWithValue("@CVC", new AESEncDecryption().AesEncryptString(CVC.ToString(), Global.getInstance().CVC_ENCRYPTION_KEY));
+                            cmd.Parameters.AddWithValue("@CVC", new AESEncDecryption().AesEncryptString(CVC, Global.getInstance().CVC_ENCRYPTION_KEY));
                             cmd.Parameters.AddWithValue("@UserID", UserID);
                             cmd.Parameters.AddWithValue("@ID", UserCardLst[0].ID);
                             cmd.Parameters.AddWithValue("@ProductReference", "SKPHCRD1");
@@ -1518,13 +1518,13 @@ namespace velvoVel.Repositories
         private string GenPinBlock(string CardNbr, string PIN)
         {
             string ZPK = Global.getInstance().ZPK;
-            string expandedPan = string.Format("{0}{1}{2}", "04", PIN, "FFFFFFFFFF");
-            string expandedPin = string.Format("{0}{1}", "0000", CardNbr.Substring(CardNbr.Length - 13, 12));
-            byte[] pinAndPannBytes = XOR(ParseHex(expandedPan), ParseHex(expandedPin));
+            string expandedPin = string.Format("{0}{1}{2}", "04", PIN, "FFFFFFFFFF");
+            string expandedPan = string.Format("{0}{1}", "0000", CardNbr.Substring(CardNbr.Length - 13, 12));
+            byte[] clearPinBlock = XOR(ParseHex(expandedPin), ParseHex(expandedPan));
             var zpk = ParseHex(ZPK);
-            byte[] obtainedClearPinBlock = TripleDes(zpk, pinAndPannBytes);
-            string pin1 = BitConverter.ToString(obtainedClearPinBlock).Replace("-", "");
-            byte[] textBytes = Encoding.UTF8.GetBytes(pin1);
+            byte[] encryptedPinBlock = TripleDes(zpk, clearPinBlock);
+            string encryptedPinBlockHex = BitConverter.ToString(encryptedPinBlock).Replace("-", "");
+            byte[] textBytes = Encoding.UTF8.GetBytes(encryptedPinBlockHex);
             return Convert.ToBase64String(textBytes);
         }
 
@@ -1603,12 +1603,12 @@ namespace velvoVel.Repositories
                 transform.Mode = CipherMode.ECB;
                 transform.Padding = PaddingMode.None;
 
-                using (MemoryStream msDecrypt = new MemoryStream())
-                using (CryptoStream inputStream = new CryptoStream(msDecrypt, transform.CreateEncryptor(), CryptoStreamMode.Write))
+                using (MemoryStream msEncrypt = new MemoryStream())
+                using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, transform.CreateEncryptor(), CryptoStreamMode.Write))
                 {
-                    inputStream.Write(inputBuffer, 0, inputBuffer.Length);
-                    inputStream.Flush();
-                    return msDecrypt.ToArray();
+                    csEncrypt.Write(inputBuffer, 0, inputBuffer.Length);
+                    csEncrypt.Flush();
+                    return msEncrypt.ToArray();
                 }
             }
         }
