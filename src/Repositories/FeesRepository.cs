@@ -144,7 +144,6 @@ namespace velvoVel.Repositories
             try
             {
                 Global.getInstance().Log("Fees Engine", 0, "PushFee", "START", Global.getInstance().serializeToJSON(pushFeeObj));
-                dbTrx = new Transaction();
                 dbTrx = transactionRepo.getDbTransaction(pushFeeObj.tranID);
                 if (dbTrx != null)
                 {
@@ -311,7 +310,7 @@ namespace velvoVel.Repositories
                                                     DrCurrency = "EUR",
                                                     ErrCode = 0,
                                                     ErrDesc = null,
-                                                    isReconciled = 6,
+                                                    isReconciled = (int)transactionStatus.REVERSED,
                                                     MerchantUserID = 0,
                                                     Rate = 0,
                                                     ReasonForTransfer = null,
@@ -417,7 +416,7 @@ namespace velvoVel.Repositories
                                     DrCurrency = "EUR",
                                     ErrCode = 0,
                                     ErrDesc = null,
-                                    isReconciled = 6,
+                                    isReconciled = (int)transactionStatus.REVERSED,
                                     MerchantUserID = 0,
                                     Rate = 0,
                                     ReasonForTransfer = null,
@@ -516,7 +515,7 @@ namespace velvoVel.Repositories
                                     DrCurrency = "EUR",
                                     ErrCode = 0,
                                     ErrDesc = null,
-                                    isReconciled = 6,
+                                    isReconciled = (int)transactionStatus.REVERSED,
                                     MerchantUserID = 0,
                                     Rate = 0,
                                     ReasonForTransfer = null,
@@ -637,7 +636,6 @@ namespace velvoVel.Repositories
             try
             {
                 Global.getInstance().Log("Fees Engine", 0, "ReverseFee", "START", "reverseFeeObj:" + Global.getInstance().serializeToJSON(reverseFeeObj), "isfeeCard", isFeeCard.ToString());
-                listFeesTrx = new List<Transaction>();
                 listFeesTrx = GetAllFeesTransactions(reverseFeeObj.transimId, reverseFeeObj.UserID, isFeeCard);
                 if (listFeesTrx != null)
                 {
@@ -673,7 +671,7 @@ namespace velvoVel.Repositories
                                     DrCurrency = listFeesTrx[i].DrCurrency,
                                     ErrCode = listFeesTrx[i].ErrCode,
                                     ErrDesc = listFeesTrx[i].ErrDesc,
-                                    isReconciled = 6,
+                                    isReconciled = (int)transactionStatus.REVERSED,
                                     MerchantUserID = listFeesTrx[i].MerchantUserID,
                                     Rate = listFeesTrx[i].Rate,
                                     ReasonForTransfer = listFeesTrx[i].ReasonForTransfer,
@@ -807,11 +805,11 @@ namespace velvoVel.Repositories
                 DateTime dtToCmpgnFreeSuppCard = Global.getInstance().DateToCampaignFreeSuppCard;
                 if (transaction.Type.Trim().ToUpper().Equals("FEECARD"))
                 {
-                    int numberAdded = 0;
-                    bool parseSuccess = transaction.SupplementaryID != null && int.TryParse(transaction.SupplementaryID, out numberAdded);
+                    int supplementaryID = 0;
+                    bool parseSuccess = transaction.SupplementaryID != null && int.TryParse(transaction.SupplementaryID, out supplementaryID);
                     if (parseSuccess)
                     {
-                        if (numberAdded == 0 || (numberAdded != 0 && !(dtCurrT >= dtFromCmpgnFreeSuppCard && dtCurrT <= dtToCmpgnFreeSuppCard)))
+                        if (supplementaryID == 0 || (supplementaryID != 0 && !(dtCurrT >= dtFromCmpgnFreeSuppCard && dtCurrT <= dtToCmpgnFreeSuppCard)))
                         {
                             string feeCard = GetUserFeeCard(transaction.SenderID, int.Parse(transaction.SupplementaryID));
                             if (!string.IsNullOrEmpty(feeCard) && feeCard.ToLower().Trim().Equals("no records found"))
