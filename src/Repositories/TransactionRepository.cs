@@ -31,7 +31,7 @@ namespace velvoVel.Repositories
             bool isThereAnError = false;
             string error = "";
             string Result = "";
-            string error1 = "";
+            string balanceLog = "";
             int userId = (user == null) ? 0 : user.UserID;
 
             try
@@ -383,7 +383,7 @@ namespace velvoVel.Repositories
                                             com.Parameters.AddWithValue("@WS_DrBalance", transaction.DrAmount);
                                             com.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
 
-                                            error1 += "/UserID " + transaction.SenderID + ", CreditDr: " + transaction.DrAmount + ", WS_DrBalance:";
+                                            balanceLog += "/UserID " + transaction.SenderID + ", CreditDr: " + transaction.DrAmount + ", WS_DrBalance:";
                                             dr = com.ExecuteReader();
                                             if (!dr.HasRows)
                                             {
@@ -394,7 +394,7 @@ namespace velvoVel.Repositories
                                             {
                                                 okaydr = true;
                                                 dr.Read();
-                                                error1 += dr[0];
+                                                balanceLog += dr[0];
                                                 dr.Close();
                                             }
                                         }
@@ -409,7 +409,7 @@ namespace velvoVel.Repositories
                                             com.Parameters.AddWithValue("@Description", Global.getInstance().FeesAccount.Description);
                                             com.Parameters.AddWithValue("@AccountNo", Global.getInstance().FeesAccount.AccountNo);
                                             com.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                            error1 += "/Fees Account , Debit: " + transaction.DrAmount + ", Balance:";
+                                            balanceLog += "/Fees Account , Debit: " + transaction.DrAmount + ", Balance:";
                                             dr = com.ExecuteReader();
 
                                             if (!dr.HasRows)
@@ -421,7 +421,7 @@ namespace velvoVel.Repositories
                                             {
                                                 okaydr = true;
                                                 dr.Read();
-                                                error1 += dr[0];
+                                                balanceLog += dr[0];
                                                 dr.Close();
                                             }
                                         }
@@ -435,7 +435,7 @@ namespace velvoVel.Repositories
                                             com.Parameters.AddWithValue("@MerchantID", transaction.SenderID);
                                             com.Parameters.AddWithValue("@WS_DrBalance", transaction.DrAmount);
                                             com.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                            error1 += "/MerchantID " + transaction.SenderID + ", CreditDr: " + transaction.DrAmount + ", WS_DrBalance:";
+                                            balanceLog += "/MerchantID " + transaction.SenderID + ", CreditDr: " + transaction.DrAmount + ", WS_DrBalance:";
                                             dr = com.ExecuteReader();
                                             if (!dr.HasRows)
                                             {
@@ -446,7 +446,7 @@ namespace velvoVel.Repositories
                                             {
                                                 okaydr = true;
                                                 dr.Read();
-                                                error1 += dr[0];
+                                                balanceLog += dr[0];
                                                 dr.Close();
                                             }
                                         }
@@ -468,7 +468,7 @@ namespace velvoVel.Repositories
                                                 com.Parameters.AddWithValue("@MerchantID", action.ToUpper().Trim().Equals("CARDPAYMENT") ? transaction.ReceiverID : transaction.SenderID);
                                                 com.Parameters.AddWithValue("@WS_CrBalance", action.ToUpper().Trim().Equals("CARDPAYMENT") ? transaction.CrAmount : transaction.DrAmount);
                                                 com.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                                error1 += "/MerchantID " + (action.ToUpper().Trim().Equals("CARDPAYMENT") ? transaction.ReceiverID : transaction.SenderID) + ", CreditCr: " + (action.ToUpper().Trim().Equals("CARDPAYMENT") ? transaction.CrAmount : transaction.DrAmount) + ", WS_CrBalance:";
+                                                balanceLog += "/MerchantID " + (action.ToUpper().Trim().Equals("CARDPAYMENT") ? transaction.ReceiverID : transaction.SenderID) + ", CreditCr: " + (action.ToUpper().Trim().Equals("CARDPAYMENT") ? transaction.CrAmount : transaction.DrAmount) + ", WS_CrBalance:";
                                                 dr2 = com.ExecuteReader();
                                                 if (!dr2.HasRows)
                                                 {
@@ -479,7 +479,7 @@ namespace velvoVel.Repositories
                                                 {
                                                     okaydr2 = true;
                                                     dr2.Read();
-                                                    error1 += dr2[0];
+                                                    balanceLog += dr2[0];
                                                     dr2.Close();
                                                 }
                                             }
@@ -496,7 +496,7 @@ namespace velvoVel.Repositories
                                                 com.Parameters.AddWithValue("@Description", Global.getInstance().FeesAccount.Description);
                                                 com.Parameters.AddWithValue("@AccountNo", Global.getInstance().FeesAccount.AccountNo);
                                                 com.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                                error1 += "/Fees Account , Credit: " + transaction.CrAmount + ", Balance:";
+                                                balanceLog += "/Fees Account , Credit: " + transaction.CrAmount + ", Balance:";
                                                 dr2 = com.ExecuteReader();
                                                 if (!dr2.HasRows)
                                                 {
@@ -507,7 +507,7 @@ namespace velvoVel.Repositories
                                                 {
                                                     okaydr2 = true;
                                                     dr2.Read();
-                                                    error1 += dr2[0];
+                                                    balanceLog += dr2[0];
                                                     dr2.Close();
                                                 }
                                             }
@@ -521,7 +521,7 @@ namespace velvoVel.Repositories
                                                 com.Parameters.AddWithValue("@UserID", transaction.SenderID);
                                                 com.Parameters.AddWithValue("@WS_CrBalance", transaction.DrAmount);
                                                 com.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                                error1 += "/UserID " + transaction.SenderID + ", CreditCr: " + transaction.DrAmount + ", WS_CrBalance:";
+                                                balanceLog += "/UserID " + transaction.SenderID + ", CreditCr: " + transaction.DrAmount + ", WS_CrBalance:";
                                                 dr2 = com.ExecuteReader();
 
                                                 if (!dr2.HasRows)
@@ -533,7 +533,7 @@ namespace velvoVel.Repositories
                                                 {
                                                     okaydr2 = true;
                                                     dr2.Read();
-                                                    error1 += dr2[0];
+                                                    balanceLog += dr2[0];
                                                     dr2.Close();
                                                 }
                                             }
@@ -563,7 +563,7 @@ namespace velvoVel.Repositories
                         if (Global.getInstance().isTrace)
                         {
                             Global.getInstance().Log(Session, userId, "PushTransaction", "DBConnection", "State", "Closed");
-                            Global.getInstance().Log(Session, userId, "PushTransaction", "LOG BALANCE", error1);
+                            Global.getInstance().Log(Session, userId, "PushTransaction", "LOG BALANCE", balanceLog);
                         }
 
                         Result = TranID.ToString() + "!#!success";
@@ -762,9 +762,9 @@ namespace velvoVel.Repositories
                     SqlDataReader dr = com.ExecuteReader();
 
                     string tempResult = "";
-                    string tempStampTreated = "";
-                    string row = "\\";
-                    string cell = "\\\\";
+                    string dateTreated = "";
+                    string cellSeparator = "\\";
+                    string rowSeparator = "\\\\";
                     string crAmount = "";
                     string Type = "";
                     string transactionType = "";
@@ -791,7 +791,7 @@ namespace velvoVel.Repositories
                                         Currency = drCurrency.ISOCode;
                                     }
 
-                                    tempStampTreated = dr["timestamptreated"].ToString().Substring(0,6);
+                                    dateTreated = dr["timestamptreated"].ToString().Substring(0,6);
 
                                     transactionType = dr["type"].ToString();
 
@@ -813,7 +813,7 @@ namespace velvoVel.Repositories
                                                 transactionType.Equals("C_WalletToMerchantPOS")) ? "DEBIT" : "CREDIT";
 
                                     transactionType = (transactionType.Equals("C_WalletToCashAdvance") || transactionType.Equals("C_WalletToCashATM")) ? "Cash" : ((transactionType.Equals("C_WalletToMerchantOnline")) ? "Online" : ((transactionType.Equals("C_WalletToMerchantPOS")) ? "POS" : "N/A"));
-                                    tempResult += tempStampTreated + row + crAmount + row + Type + row + transactionType + cell;
+                                    tempResult += dateTreated + cellSeparator + crAmount + cellSeparator + Type + cellSeparator + transactionType + rowSeparator;
                                 }
                                 catch (Exception s)
                                 {
@@ -897,7 +897,7 @@ namespace velvoVel.Repositories
             bool isThereAnError = false;
             string error = "";
             string Result = "";
-            string error1 = "";
+            string balanceLog = "";
 
 
             try
@@ -1082,7 +1082,7 @@ namespace velvoVel.Repositories
                                 else
                                 {
                                     dr.Read();
-                                    error1 += "/User " + UserID + ", CreditCr: " + CrAmount + ", WS_CrBalance:" + dr[0];
+                                    balanceLog += "/User " + UserID + ", CreditCr: " + CrAmount + ", WS_CrBalance:" + dr[0];
                                     dr.Close();
                                 }
 
@@ -1106,7 +1106,7 @@ namespace velvoVel.Repositories
                                     else
                                     {
                                         dr2.Read();
-                                        error1 += "/Merchant " + MerchantID + ", CreditDr: " + CrAmount + ", WS_DrBalance:" + dr2[0];
+                                        balanceLog += "/Merchant " + MerchantID + ", CreditDr: " + CrAmount + ", WS_DrBalance:" + dr2[0];
                                         dr2.Close();
                                     }
                                 }
@@ -1125,7 +1125,7 @@ namespace velvoVel.Repositories
                         if (Global.getInstance().isTrace)
                         {
                             Global.getInstance().Log(Session, UserID, "ReverseTransaction", "DBConnection", "State", "Closed");
-                            Global.getInstance().Log(Session, UserID, "ReverseTransaction", "LOG BALANCE", error1);
+                            Global.getInstance().Log(Session, UserID, "ReverseTransaction", "LOG BALANCE", balanceLog);
                         }
 
 
