@@ -90,7 +90,6 @@ namespace velvoVel.Controllers
                                                         Merchant_Master cscMerchant = (Merchant_Master)Global.getInstance().GetDataFromCache("CSCMerchant");
                                                         if (cscMerchant != null && cscMerchant.MerchantID > 0)
                                                         {
-                                                            AESEncDecryption fcuEncDecryption = new AESEncDecryption();
                                                             string TranSimID = DateTime.Now.ToString("yyMMddHHmmssfff") + Global.getInstance().GenRandomSerialNum(3);
 
                                                             string conversionRate = transactionData.ConversionRate;

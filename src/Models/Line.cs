@@ -7,8 +7,7 @@ namespace velvoVel.Models
         public string Item { get; set; }
         public override string ToString()
         {
-            string str = Item;
-            return str;
+            return Item;
         }
     }
 }
