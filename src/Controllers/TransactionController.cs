@@ -174,11 +174,11 @@ namespace velvoVel.Controllers
                                                                     {
                                                                         if (user.AppVersion.CompareVersionTo("4.20.55") <= 0)
                                                                         {
-                                                                            if (!user.AllowInternational && !transactionData.MerchantDetails.CardAcceptorNameAndLocation.Country.ToUpper().Equals("CY"))
+                                                                            if (!user.AllowInternational && !"CY".Equals(transactionData.MerchantDetails?.CardAcceptorNameAndLocation?.Country?.ToUpper()))
                                                                             {
                                                                                 returnedError = "International POS transactions not allowed";
                                                                             }
-                                                                            if (String.IsNullOrEmpty(returnedError) && !user.AllowLocal && transactionData.MerchantDetails.CardAcceptorNameAndLocation.Country.ToUpper().Equals("CY"))
+                                                                            if (String.IsNullOrEmpty(returnedError) && !user.AllowLocal && "CY".Equals(transactionData.MerchantDetails?.CardAcceptorNameAndLocation?.Country?.ToUpper()))
                                                                             {
                                                                                 returnedError = "Local POS transactions not allowed";
                                                                             }

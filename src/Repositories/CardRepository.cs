@@ -1760,7 +1760,7 @@ namespace velvoVel.Repositories
                                 Predicate<CardEvents_Schedule> predicateScheduleFind2 = delegate (CardEvents_Schedule s) { return s.Day.ToUpper().Trim() == effectiveDateOfRequest.DayOfWeek.ToString().ToUpper().Trim(); };
                                 CardEvents_Schedule journeeForEffectiveDateOfRequest = Global.getInstance().cardEvents_Schedules.Find(predicateScheduleFind2);
                                 DateTime dtJournee1 = DateTime.ParseExact(journeeForEffectiveDateOfRequest.Journee1, "HH:mm", null);
-                                DateTime dtJournee2 = DateTime.ParseExact(journeeForEffectiveDateOfRequest.Journee2, "HH:mm", null);
+                                DateTime dtJournee2 = DateTime.ParseExact(string.IsNullOrEmpty(journeeForEffectiveDateOfRequest.Journee2) ? journeeForEffectiveDateOfRequest.Journee1 : journeeForEffectiveDateOfRequest.Journee2, "HH:mm", null);
                                 DateTime journee1FullDate = new DateTime(effectiveDateOfRequest.Year, effectiveDateOfRequest.Month, effectiveDateOfRequest.Day, dtJournee1.Hour, dtJournee1.Minute, 0);
                                 DateTime journee2FullDate = new DateTime(effectiveDateOfRequest.Year, effectiveDateOfRequest.Month, effectiveDateOfRequest.Day, dtJournee2.Hour, dtJournee2.Minute, 0);
                                 if (dateOfRequest <= journee2FullDate)

@@ -271,9 +271,9 @@ namespace velvoVel.Repositories
                                             else
                                             {
                                                 Global.getInstance().Log("Fees Engine", 0, "PushFee", "SUCCESS", "Fee is null: " + fee);
-                                                response.GlobalCode = 1;
+                                                response.GlobalCode = fee == 0 ? 0 : 1;
                                                 response.FlagCode = 81;
-                                                response.Message = "An error has occurred";
+                                                response.Message = fee == 0 ? "success" : "An error has occurred";
                                             }
                                         }
                                         else

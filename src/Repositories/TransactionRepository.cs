@@ -777,8 +777,8 @@ namespace velvoVel.Repositories
                     {
                         while (dr.Read())
                         {
-                            ISOCurrency crCurrency = allCurrencies.First(c => c.AlphaCode.ToUpper().Equals(dr["CrCurrency"].ToString()));
-                            ISOCurrency drCurrency = allCurrencies.First(c => c.AlphaCode.ToUpper().Equals(dr["DrCurrency"].ToString()));
+                            ISOCurrency crCurrency = allCurrencies.FirstOrDefault(c => c.AlphaCode.ToUpper().Equals(dr["CrCurrency"].ToString()));
+                            ISOCurrency drCurrency = allCurrencies.FirstOrDefault(c => c.AlphaCode.ToUpper().Equals(dr["DrCurrency"].ToString()));
 
 
                             if (crCurrency != null && drCurrency != null && !string.IsNullOrEmpty(crCurrency.Description) && !string.IsNullOrEmpty(drCurrency.Description))
@@ -1077,6 +1077,7 @@ namespace velvoVel.Repositories
                                 if (!dr.HasRows)
                                 {
                                     isThereAnError = true;
+                                    dr.Close();
 
                                 }
                                 else
@@ -1101,6 +1102,7 @@ namespace velvoVel.Repositories
                                     if (!dr2.HasRows)
                                     {
                                         isThereAnError = true;
+                                        dr2.Close();
 
                                     }
                                     else

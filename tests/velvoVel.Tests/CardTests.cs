@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using velvoVel.Common;
+using velvoVel.Models;
+using velvoVel.Repositories;
 using Xunit;
 
 namespace velvoVel.Tests
@@ -64,6 +66,23 @@ namespace velvoVel.Tests
             JObject second = Api.Post("UpdateCardStatus", new { UserID = 7, CardStatus = 2, CVC = "" });
             Assert.Equal(1, (int)second["GlobalCode"]);
             Assert.Equal(155, (int)second["FlagCode"]);
+        }
+
+        [Fact]
+        public void ForgotPinWaitsForTheOnlyCheckTimeOfADay()
+        {
+            // Monday 14 December 2026 at 07:00, with a single check at 08:00: the 2 hours of ExpectedWaitingTimeForPINSMS and 1.
+            CardEvents_Schedule monday = Global.getInstance().cardEvents_Schedules.Find(s => s.Day == "MONDAY");
+            string secondCheck = monday.Journee2;
+            monday.Journee2 = "";
+            try
+            {
+                Assert.Equal("3", new CardRepository().calculateExpectedWaitingHoursOfForgotPIN(new DateTime(2026, 12, 14, 7, 0, 0)));
+            }
+            finally
+            {
+                monday.Journee2 = secondCheck;
+            }
         }
 
         [Fact]

@@ -45,6 +45,15 @@ namespace velvoVel.Tests
         }
 
         [Fact]
+        public void AZeroSenderFeeIsASuccessWithNothingBooked()
+        {
+            JObject response = Api.Post("PushFee", new { tranID = 510, doGetFee = "true" });
+            Assert.Equal(0, (int)response["GlobalCode"]);
+            Assert.Equal(81, (int)response["FlagCode"]);
+            Assert.Equal(0, Db.Scalar("select count(*) from Transactions where TranSimID = 261201100000000510 and Type = 'Fee'"));
+        }
+
+        [Fact]
         public void ReverseFeeBooksTheFeesOfATransactionBack()
         {
             Api.Post("PushFee", new { tranID = 502, doGetFee = "true" });

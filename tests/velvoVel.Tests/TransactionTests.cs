@@ -105,12 +105,32 @@ namespace velvoVel.Tests
         }
 
         [Fact]
+        public void ReversalThatCannotDebitTheMerchantIsRolledBack()
+        {
+            // Payment 509 of Alice went to merchant 98, which has no balance row.
+            JObject payment = Payment(1000);
+            payment["SystemTraceAuditNumber"] = "999999";
+            payment["RetrievalReferenceNo"] = "RRN000999999";
+            decimal before = Db.UserBalance(1);
+            Assert.Equal(1, (int)Api.Post("ReverseTransaction", Reversal(payment))["GlobalCode"]);
+            Assert.Equal(before, Db.UserBalance(1));
+            Assert.Equal(0, Db.Scalar("select count(*) from Transactions where TranSimID = 261201100000000509 and Status = 'REVERSED'"));
+            string log = Path.Combine(StandIns.Folder, "logs", "velvoVel_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+            Assert.Contains(File.ReadAllLines(log), l => l.Contains("| ReverseTransaction | ROLLBACK |") && l.EndsWith("| TranSimID | 261201100000000509"));
+        }
+
+        [Fact]
         public void AnOldAppVersionKeepsTheOldCardRules()
         {
             // Henry's app 4.4.0 is older than 4.30.27 and 4.20.55: his limit applies only once turned on, and POS
-            // payments follow the local and international switches.
+            // payments follow the local and international switches (local ones are off; one without a location is not local).
             Assert.Equal(1, (int)Api.Post("PushTransaction", Payment(2000, pan: "4111110000000128", acctNo: "10008"))["FlagCode"]);
             Assert.Equal(1, (int)Api.Post("PushTransaction", Payment(500, pan: "4111110000000128", acctNo: "10008"))["FlagCode"]);
+            JObject noLocation = Payment(300, pan: "4111110000000128", acctNo: "10008");
+            noLocation["MerchantDetails"]["CardAcceptorNameAndLocation"] = null;
+            JObject response = Api.Post("PushTransaction", noLocation);
+            Assert.Equal(0, (int)response["GlobalCode"]);
+            Assert.Equal(1, (int)response["FlagCode"]);
         }
 
         [Fact]
